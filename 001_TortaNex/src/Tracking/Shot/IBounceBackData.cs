@@ -1,0 +1,20 @@
+namespace TortaNex.Tracking.Shot
+{
+    /// <summary>
+    /// Read-only rebound measurements; cloneable like IBallData.
+    /// </summary>
+    public interface IBounceBackData
+    {
+        int HookSlick { get; }
+
+        double ReboundX { get; }
+        
+        double ReboundY { get; }
+        
+        double TimeFromScreenToRebound { get; }
+
+        double TimeFromTeeToScreen { get; }
+
+        IBounceBackData Clone();
+    }
+}
