@@ -2896,7 +2896,7 @@ namespace TortaNex
 
             // Launch monitor data is passed through unchanged in golf mode, without ShotID, spin
             // or putt calculation.
-            if (_trackingCalculationMode == TrackingCalculationMode.Golf && _tracks != ShotDetectionType.LaunchMonitor)
+            if (_trackingCalculationMode == TrackingCalculationMode.GolfShot && _tracks != ShotDetectionType.LaunchMonitor)
             {
                 _trackShotMessage = CalculateGolfShot(shotMessage, false);
             }
@@ -2931,7 +2931,7 @@ namespace TortaNex
                 _cameraShotMessage = new ShotMessage();
                 _fullShotMessage.CamMessageRaw = shotMessage;
 
-                if (_trackingCalculationMode == TrackingCalculationMode.Golf && _tracks != ShotDetectionType.LaunchMonitor)
+                if (_trackingCalculationMode == TrackingCalculationMode.GolfShot && _tracks != ShotDetectionType.LaunchMonitor)
                 {
                     _cameraShotMessage = CalculateGolfShot(shotMessage, true);
                 }

@@ -1,5 +1,6 @@
 using TortaNex.Client;
 using TortaNex.Client.Messaging;
+using TortaNex.Tracking;
 using System;
 using System.IO;
 using System.Linq;

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using TortaNex.Handlers;
-using TortaNex.Logging;
 using TortaNex.Server;
 using TortaNex.Tracking;
 

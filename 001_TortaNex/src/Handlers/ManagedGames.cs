@@ -199,7 +199,7 @@ namespace TortaNex.Handlers
 
                 try
                 {
-                    Fsi.SetServerStartupStatus(ServerStartupTarget.ManagedGamesServer);
+                    Fsi.SetServerStartupStatus(ServerStartupTarget.ManagedGamesServer, true);
                     while (_watchForGames)
                     {
                         foreach (var key in _games.Keys)
@@ -312,7 +312,7 @@ namespace TortaNex.Handlers
             {
                 //shut down e6connect
                 _e6c.DisconnectConnection();
-                Fsi.DisconnectSystem();
+                Fsi.DisconnectSystem(false, false);
                 RestartTheWatch();
             }
         }

@@ -4,7 +4,6 @@ using TortaNex.Crypto;
 using TortaNex.Handlers;
 using TortaNex.Messaging;
 using TortaNex.Messaging.Models;
-using TortaNex.Messaging.ValidationTags;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -189,7 +188,7 @@ namespace TortaNex.Server
           if (_clientList.IsEmpty)
           {
             FMLog("Shutting down the tracking system", verbose: false);
-            _ = Fsi.DisconnectSystem(false, false);
+            Fsi.DisconnectSystem(false, false);
           }
           else
           {
@@ -215,7 +214,7 @@ namespace TortaNex.Server
             if (!isGameConnected)
             {
               FMLog("Shutting down the tracking system because no 'Game' clients are connected", verbose: true);
-              _ = Fsi.DisconnectSystem(false, false);
+              Fsi.DisconnectSystem(false, false);
             }
 
             Fsi.UseIon3VideoPlayback = useIonVideoPlayback;

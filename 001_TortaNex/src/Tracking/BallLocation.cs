@@ -13,6 +13,7 @@ namespace TortaNex.Tracking
         Tee,
         Hazard,
         Water,
-        Fringe
+        Fringe,
+        HitStripe
     }
 }

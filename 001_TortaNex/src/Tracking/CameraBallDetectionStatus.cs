@@ -7,6 +7,8 @@ namespace TortaNex.Tracking
     {
         NotDetected = 0,
         OneBallDetected = 1,
-        MultipleBallsDetected = 2
+        MultipleBallsDetected = 2,
+        Ready = OneBallDetected,
+        Connected = NotDetected
     }
 }

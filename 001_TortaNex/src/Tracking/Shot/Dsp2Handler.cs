@@ -1,11 +1,9 @@
 using System;
 using System.IO;
-using TortaNex.DataObjects;
 using TortaNex.Messaging.Models;
 using System.Security;
 using System.Security.AccessControl;
 using Microsoft.Extensions.Logging;
-using TortaNex.Interfaces;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;

@@ -7,7 +7,7 @@ namespace TortaNex.Tracking.Swing
     /// P/Invoke declarations for the native camera module; every struct here must match the native
     /// layout field for field.
     /// </summary>
-    public class Ion2Wrapper
+    public static partial class Ion2Wrapper
     {
         const string DLL_NAME = "torbenia_cam_master.dll";
 
@@ -140,44 +140,10 @@ namespace TortaNex.Tracking.Swing
 		public delegate int IONPuttingCallback(IONPuttingCallbackData callbackData);
 
         [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int Initialize( InitializeParams p );
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int Destroy();
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int ShotDetected( ShotDetectedParams p );
-	
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void EnableSpinCamRight(); 
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void EnableSpinCamLeft(); 
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int IsBallReady();
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool HasBallDetection();
 
         [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern float GetTargetLineOffset();
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
         public static extern void SetCurrentClub( CurrentClubSelectionEnum sel);
-
-        /* Ion Putting DLL exposed functions */
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int IONPuttingInitialize(IONPuttingInitializeParams p);
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void EnableIONPuttingCamRight();
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void EnableIONPuttingCamLeft();
-
-        [DllImport(DLL_NAME, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void DisableIONPuttingCam();
 
         /// <summary>
         /// Returns a native pointer; read it with Marshal.PtrToStringAnsi rather than freeing it

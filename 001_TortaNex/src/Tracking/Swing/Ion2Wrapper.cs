@@ -9,21 +9,6 @@ namespace TortaNex.Tracking.Swing
     public static partial class Ion2Wrapper
     {
         /// <summary>
-        /// Native code calls these delegates with a struct and reads the int they return.
-        /// </summary>
-        public delegate int CameraSpinCallback(CameraSpinCallbackData d);
-
-        public delegate int IONPuttingCallback(IONPuttingCallbackData d);
-
-        /// <summary>
-        /// GetErrorString uses the default calling convention, unlike the Cdecl imports below. The
-        /// returned pointer is read as an ANSI string by the caller.
-        /// </summary>
-        [return: MarshalAs(UnmanagedType.LPStr)]
-        [DllImport("mod-NorvoDor.dll")]
-        public static extern IntPtr GetErrorString(Int32 errorID);
-
-        /// <summary>
         /// Initializes the ion2 camera with the specified <paramref name="parameters"/>.
         /// </summary>
         /// <param name="parameters">

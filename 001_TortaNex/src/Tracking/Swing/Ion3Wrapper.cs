@@ -8,8 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Polly;
-using TortaNex.Extensions.Logging;
-using TortaNex.Setup;
 
 namespace TortaNex.Tracking.Swing
 {

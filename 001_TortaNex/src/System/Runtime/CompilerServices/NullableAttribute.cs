@@ -7,7 +7,7 @@ namespace System.Runtime.CompilerServices
     /// Carries nullable metadata in one byte per type position.
     /// </summary>
     [Embedded]
-    [global::AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     internal sealed class NullableAttribute : Attribute
     {
         public readonly byte[] NullableFlags;

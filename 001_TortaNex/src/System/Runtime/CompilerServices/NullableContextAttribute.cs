@@ -7,7 +7,7 @@ namespace System.Runtime.CompilerServices
     /// Sets the default nullable state for members in its scope.
     /// </summary>
     [Embedded]
-    [global::AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Interface | AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Interface | AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)]
     internal sealed class NullableContextAttribute : Attribute
     {
         public readonly byte Flag;
