@@ -9,10 +9,10 @@ namespace TortaNex
     internal class FSIni
     {
         public static IniFile? SimSettings => PullFile(TorbeniaSimSettings, "");
-        public static IniFile? LocalConfig => PullFile(LocalTorbeniaConfig, @"Ion_vDLL\");
+        public static IniFile? LocalConfig => PullFile(LocalTorbeniaConfig, "Ion_vDLL");
         public static string Ion3XmlConfig => FindIon3XmlFile();
 
-        private static readonly string ProgDataPath = @"C:\ProgramData\EltaZa\";
+        private static readonly string ProgDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EltaZa") + Path.DirectorySeparatorChar;
 
         private static readonly string TorbeniaSimSettings = @"torbenia_sim_settings.ini";
         private static readonly string LocalTorbeniaConfig = @"local_torbenia_config.ini";
@@ -48,9 +48,9 @@ namespace TortaNex
             {
                 // Only this fallback location uses the subfolder passed in as extra; the other
                 // candidates are looked up by bare file name.
-                var localSave = ProgDataPath + @"Sim Settings\" + extra + tar;
-                var defaults = Directory.GetCurrentDirectory() + @"\Defaults\" + tar;
-                var local = Directory.GetCurrentDirectory() + @"\" + tar;
+                var localSave = Path.Combine(ProgDataPath, "Sim Settings", extra, tar);
+                var defaults = Path.Combine(Directory.GetCurrentDirectory(), "Defaults", tar);
+                var local = Path.Combine(Directory.GetCurrentDirectory(), tar);
                 // Creates the parent folders of every candidate as a side effect of the lookup.
                 Directory.CreateDirectory(Path.GetDirectoryName(localSave));
                 Directory.CreateDirectory(Path.GetDirectoryName(defaults));

@@ -5,23 +5,20 @@ using TortaNex.Config;
 using TortaNex.Handlers;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using System.Security.AccessControl;
-using System.Security.Principal;
 namespace TortaNex;
 // ReSharper disable once InconsistentNaming
 public class FileHelper
 {
-    private static readonly string ProgDataPath = @"C:\ProgramData\EltaZa\Sim Settings\";
+    private static readonly string ProgDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EltaZa", "Sim Settings") + Path.DirectorySeparatorChar;
     public static string JsonConfigPath => ProgDataPath + "imsettings.json";
     public string SystoolDatabasePath { get; private set; }
     public string SystoolJsonPath { get; private set; }
-    private readonly string _ion25SourcePath = @"C:\TORBENIA\Ion2.5\Lib\";
-    private readonly string _ion3SourcePath = @"C:\TORBENIA\Ion3\Lib\";
+    private readonly string _ion25SourcePath = Path.Combine(Path.DirectorySeparatorChar.ToString(), "TORBENIA", "Ion2.5", "Lib") + Path.DirectorySeparatorChar;
+    private readonly string _ion3SourcePath = Path.Combine(Path.DirectorySeparatorChar.ToString(), "TORBENIA", "Ion3", "Lib") + Path.DirectorySeparatorChar;
     private readonly string _minimumIon3Version = "0.1.0.367";
     //BEWARE: CurrentDirectory changes are a dangerous thing. Grab it once and then refer to this
     private readonly string _curDirectory;
     private readonly ILogger _logger;
-    private readonly DirectorySecurity _ds;
     /// <summary>
     /// Setup runs in the constructor: tracking files are copied first, then older camera controller
     /// files in the program folder are renamed, so building an instance touches the disk.
@@ -29,10 +26,7 @@ public class FileHelper
     public FileHelper(ILogger<FileHelper> logger)
     {
         _logger = logger;
-        var rule = new FileSystemAccessRule(WindowsIdentity.GetCurrent().Name, FileSystemRights.FullControl, AccessControlType.Allow);
-        _ds = new DirectorySecurity();
-        _ds.SetAccessRule(rule);
-        
+
         // Every copy destination and the rename scan hang off this value, so it is read once here
         // and reused rather than asked for again later.
         _curDirectory = Directory.GetCurrentDirectory() ?? string.Empty;
@@ -63,7 +57,7 @@ public class FileHelper
     /// </summary>
     public static bool ValidateIon3SimModeAvailable()
     {
-        var ionRootFolder = @"C:\ProgramData\EltaZa\Ion\";
+        var ionRootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EltaZa", "Ion") + Path.DirectorySeparatorChar;
         var spinnakerSimFolder = ionRootFolder + "Simulation_Spinnaker";
         var uEyeSimFolder = ionRootFolder + "Simulation_uEye";
 
@@ -172,16 +166,14 @@ public class FileHelper
     /// </summary>
     private void CopyTrackingFiles()
     {
-        var defaultFolder = _curDirectory + @"\Resources\Defaults";
-        // ProgDataPath already ends in a backslash, so this path and the ones below hold a doubled
-        // separator, which Windows path handling accepts.
-        var tracksFolder = ProgDataPath + @"\Tracks";
+        var defaultFolder = Path.Combine(_curDirectory, "Resources", "Defaults");
+        var tracksFolder = Path.Combine(ProgDataPath, "Tracks");
         var files = new[]
         {
-            defaultFolder + @"\torbenia_track_master.dll",
-            tracksFolder + @"\valnolor.dll",
-            ProgDataPath + @"\Ion_vDLL\local_torbenia_config.ini",
-            ProgDataPath + @"\torbenia_sim_settings.ini"
+            Path.Combine(defaultFolder, "torbenia_track_master.dll"),
+            Path.Combine(tracksFolder, "valnolor.dll"),
+            Path.Combine(ProgDataPath, "Ion_vDLL", "local_torbenia_config.ini"),
+            Path.Combine(ProgDataPath, "torbenia_sim_settings.ini")
         };
 
         ImportFiles(files, true);
@@ -189,14 +181,14 @@ public class FileHelper
 
     public void CopyIon2Files(TrackingConfiguration trackingConfiguration)
     {
-        var defaultFolder = _curDirectory + @"\Resources\Defaults\torbenia_cam_master.dll";
-        var ion2Folder = ProgDataPath + @"\Ion_vDLL";
+        var defaultFolder = Path.Combine(_curDirectory, "Resources", "Defaults", "torbenia_cam_master.dll");
+        var ion2Folder = Path.Combine(ProgDataPath, "Ion_vDLL");
         
         // CamMaster is joined on as a file name, so this entry names a file, not a folder.
-        ion2Folder = ion2Folder + "\\" + trackingConfiguration.CamMaster;
+        ion2Folder = Path.Combine(ion2Folder, trackingConfiguration.CamMaster);
 
-        var ion2Files = ProgDataPath + "\\Ion";
-        ion2Files = ion2Files + @"\torbenia_ion2_";
+        var ion2Files = Path.Combine(ProgDataPath, "Ion");
+        ion2Files = Path.Combine(ion2Files, "torbenia_ion2_");
         var files = new[]
         {
             defaultFolder,
@@ -243,7 +235,7 @@ public class FileHelper
             // this is to fix people installations of TORBENIA Touch without the IMInstaller run previously
             if (files[i].Contains(legacyFileName))
             {
-                var newPath = Path.GetDirectoryName(files[i]) + @"\TorbeniaIonCamController.dll";
+                var newPath = Path.Combine(Path.GetDirectoryName(files[i]), "TorbeniaIonCamController.dll");
                 if (File.Exists(newPath))
                 {
                     // File.Move fails if the target exists, so any earlier renamed copy is deleted
@@ -256,7 +248,7 @@ public class FileHelper
             // would throw.
             if (files[i].Contains(legacyGlobalFileName))
             {
-                var newPath = Path.GetDirectoryName(files[i]) + @"\TorbeniaIonCamGlobal.dll";
+                var newPath = Path.Combine(Path.GetDirectoryName(files[i]), "TorbeniaIonCamGlobal.dll");
                 if (File.Exists(newPath))
                 {
                     File.Delete(newPath);
@@ -329,7 +321,7 @@ public class FileHelper
                 var justFileName = Path.GetFileName(source);
                 // Files land flat in the program folder under their own name, so two sources with
                 // the same file name overwrite each other in list order.
-                var destination = _curDirectory + @"\" + justFileName;
+                var destination = Path.Combine(_curDirectory, justFileName);
 
                 if (File.Exists(destination))
                 {

@@ -1,5 +1,6 @@
 using TortaNex.Messaging.Models;
 using Newtonsoft.Json;
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -11,7 +12,7 @@ namespace TortaNex.AutoShooter
     /// </summary>
     public class AutoShooterClubData
     {
-        private string _localJsonClubFilePath = @"C:\ProgramData\Northwind Sims\Sim Settings\Input Monitor\shooterdefaults.json";
+        private string _localJsonClubFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Northwind Sims", "Sim Settings", "Input Monitor", "shooterdefaults.json");
 
         public Dictionary<string, ClubData> Clubs = new Dictionary<string, ClubData>();
 

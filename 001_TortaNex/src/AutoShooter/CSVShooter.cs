@@ -198,9 +198,9 @@ namespace TortaNex.AutoShooter
         public string GetDefaultSaveFile()
         {
             // default desired path is the SAME file that we are reading from
-            string targetPath = Path.GetDirectoryName(_sourceFile)
-                + @"\" + Path.GetFileNameWithoutExtension(_sourceFile) + "-torbenia-shot-results"
-                + Path.GetExtension(_sourceFile);
+            string targetPath = Path.Combine(Path.GetDirectoryName(_sourceFile),
+                Path.GetFileNameWithoutExtension(_sourceFile) + "-torbenia-shot-results"
+                + Path.GetExtension(_sourceFile));
 
             // make sure that directory we chose actually exists and we have write access to it
             // otherwise:

@@ -11,7 +11,7 @@ namespace TortaNex.Config
         /// Used whenever the path given to the constructor does not exist, so a wrong path silently
         /// reads this file.
         /// </summary>
-        private readonly string _dbPath = "C:\\ProgramData\\BriteTix Golf\\Sim Settings\\saveDB.db";
+        private readonly string _dbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BriteTix Golf", "Sim Settings", "saveDB.db");
 
         public SystoolSql(string path)
         {

@@ -439,7 +439,7 @@ namespace TortaNex.Config
 
                     // The simulator database is expected next to the save database. The SystoolSql
                     // constructor uses a built-in path when this file does not exist.
-                    SystoolSql simDb = new SystoolSql(Path.GetDirectoryName(path) + "\\simDB.db");
+                    SystoolSql simDb = new SystoolSql(Path.Combine(Path.GetDirectoryName(path), "simDB.db"));
                     // The model matches as a substring (LIKE with % on both sides), and the
                     // version must match exactly.
                     string versionQuery = "SELECT FrameWidth, FrameHeight, WallIn, FloorIn FROM SimulatorVersionData WHERE SimDescription LIKE @simModel AND Version=@version";
@@ -717,7 +717,7 @@ namespace TortaNex.Config
                     break;
             }
 
-            string iniPath = "C:\\TORBENIA-Sports\\" + gameName + "\\game.ini";
+            string iniPath = Path.Combine(Path.DirectorySeparatorChar.ToString(), "TORBENIA-Sports", gameName, "game.ini");
             float iniBallSize = FileHelper.GetBallSizeFromGameIni(iniPath);
             BallSizeTarget = iniBallSize;
             // 0 from the ini means no usable value, so the per-sport default applies.

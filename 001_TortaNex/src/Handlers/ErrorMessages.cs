@@ -33,7 +33,7 @@ namespace TortaNex.Handlers
         /// The file sits under the all-users application data folder, so every account on the
         /// machine reads and writes the same catalogue.
         /// </summary>
-        readonly string _jsonFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\BriteTix Golf\\Sim Settings\\im-error-messages.json";
+        readonly string _jsonFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BriteTix Golf", "Sim Settings", "im-error-messages.json");
 
         /// <summary>
         /// With no saved file, the built-in list is compiled. Otherwise LoadFromJson decides, and

@@ -351,7 +351,7 @@ namespace TortaNex.Server
             FileSize = fileSize
           };
 
-          _fileTransferServer.AssignNewFile(filePath + "\\" + fileName);
+          _fileTransferServer.AssignNewFile(Path.Combine(filePath, fileName));
           DirectMessage(client.ClientId, JsonConvert.SerializeObject(m), false);
         });
       }

@@ -16,7 +16,7 @@ namespace TortaNex.Tracking.Shot
         #region Variables
 
         private readonly ILogger _logger;
-        private readonly string _dllPath = Directory.GetCurrentDirectory() + @"\torbenia_track_master.dll";
+        private readonly string _dllPath = Path.Combine(Directory.GetCurrentDirectory(), "torbenia_track_master.dll");
         /// <summary>
         /// This caps AttemptReconnection. Calls one to five each schedule a Shutdown/Initialize
         /// cycle, and the sixth consecutive call without a successful Initialize forces a full
@@ -360,15 +360,7 @@ namespace TortaNex.Tracking.Shot
             {
                 _logger.LogDebug("Registering the dsp2 handler tracking delegates");
 
-                if (File.Exists(_dllPath))
-                {
-                    // This grants the current Windows user full control over the DLL file before
-                    // it is used. It is done once, together with the delegate setup.
-                    FileSecurity fs = File.GetAccessControl(_dllPath);
-                    fs.AddAccessRule(new FileSystemAccessRule(Environment.UserName, FileSystemRights.FullControl, AccessControlType.Allow));
-                    File.SetAccessControl(_dllPath, fs);
-                }
-                else
+                if (!File.Exists(_dllPath))
                 {
                     _logger.LogError("Unable to locate the dsp2 handler dll at {DllPath}", _dllPath);
                 }

@@ -377,7 +377,7 @@ namespace TortaNex.Tracking.Swing
 
             // This path is returned unchanged when ShotCompleted runs more than once for the same
             // shot or when saving fails. SendLastEIFFile only sends a file that exists on disk.
-            string lastEif = Directory.GetCurrentDirectory() + "\\fakeeiffilethatdoesnotexist.eif";
+            string lastEif = Path.Combine(Directory.GetCurrentDirectory(), "fakeeiffilethatdoesnotexist.eif");
 
             // Only the first ShotCompleted per result sends distances and saves the recording.
             // OnResultReady clears ShotCompleteFired for the next shot.
@@ -575,7 +575,7 @@ namespace TortaNex.Tracking.Swing
         {
             _logger.LogTrace("SaveLastShot called");
 
-            string lastEif = Directory.GetCurrentDirectory() + "\\fakeeiffilethatdoesnotexist.eif";
+            string lastEif = Path.Combine(Directory.GetCurrentDirectory(), "fakeeiffilethatdoesnotexist.eif");
 
             try
             {
@@ -584,7 +584,7 @@ namespace TortaNex.Tracking.Swing
                 // exists.
                 if (_dummyDataUsed)
                 {
-                    lastEif = Directory.GetCurrentDirectory() + "\\fakeeiffilethatdoesnotexist.eif";
+                    lastEif = Path.Combine(Directory.GetCurrentDirectory(), "fakeeiffilethatdoesnotexist.eif");
                     SendLastEIFFile(lastEif);
                 }
                 else if (_ion3.IsResultReady())

@@ -28,7 +28,7 @@ namespace TortaNex.Tracking.Swing
         /// executable's folder, so starting the process from another directory changes which file
         /// is loaded.
         /// </summary>
-        private readonly string _ion3CamControllerDllPath = $@"{Directory.GetCurrentDirectory()}\TorbeniaIonCamController.dll";
+        private readonly string _ion3CamControllerDllPath = Path.Combine(Directory.GetCurrentDirectory(), "TorbeniaIonCamController.dll");
         /// <summary>
         /// Upper bound for the wait in ShotDetected; with the 20 ms poll interval this allows about
         /// ten readiness checks.
