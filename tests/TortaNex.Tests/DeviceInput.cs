@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace TortaNex.Tests
+{
+    /// <summary>
+    /// The device stand-ins' input file (stubs/devices): what the user gives the devices.
+    /// </summary>
+    internal static class DeviceInput
+    {
+        public const string Path = "/tmp/tortanex-device.txt";
+        private static int s_shot;
+        private static Dictionary<string, double> s_values = new Dictionary<string, double>();
+
+        public static void Clear()
+        {
+            s_values = new Dictionary<string, double> { ["shot"] = s_shot };
+            Write();
+        }
+
+        public static void Set(string key, double value)
+        {
+            s_values[key] = value;
+            Write();
+        }
+
+        /// <summary>
+        /// Gives the devices a new shot with these values.
+        /// </summary>
+        public static void Shot(params (string Key, double Value)[] values)
+        {
+            foreach (var (key, value) in values)
+            {
+                s_values[key] = value;
+            }
+            s_values["shot"] = ++s_shot;
+            Write();
+        }
+
+        public static string State(string key)
+        {
+            var file = Path + ".state";
+            return File.Exists(file) ? File.ReadAllLines(file).Select(l => l.Split('=')).Where(p => p[0] == key).Select(p => p[1]).LastOrDefault() : null;
+        }
+
+        private static void Write() => File.WriteAllLines(Path, s_values.Select(v => $"{v.Key}={v.Value}"));
+    }
+}
