@@ -122,6 +122,9 @@ namespace TortaNex.Tests
 
         private static Thread StartUiThread()
         {
+            // The core blocks pool threads in many places (polling devices, delays); give the pool
+            // room at once, as a machine with more cores would.
+            ThreadPool.SetMinThreads(64, 64);
             var programReady = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {

@@ -56,16 +56,17 @@ namespace TortaNex.Tests
 
     /// <summary>
     /// The test's own answer to the cloud's game check, so that a game client stays connected:
-    /// the test begins behind that licence check, which the cloud stand-in always refuses.
-    /// Every other cloud call finds nothing here.
+    /// the test begins behind that licence check, which the cloud stand-in always refuses. Every
+    /// other cloud call goes to the cloud stand-in when one is given, else finds nothing here.
     /// </summary>
     internal sealed class GameCheckPassed : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
+        private readonly HttpClient _http = new HttpClient();
 
         public string ConfigArg { get; }
 
-        public GameCheckPassed()
+        public GameCheckPassed(CloudStandIn upstream = null, bool useIonVideoPlayback = false)
         {
             var address = $"http://127.0.0.1:{CloudStandIn.FreePort()}/";
             ConfigArg = "AdminDashboard:BaseAddress=" + address;
@@ -84,10 +85,27 @@ namespace TortaNex.Tests
                     {
                         return;
                     }
-                    var passed = context.Request.Url.AbsolutePath == "/api/games/validate";
-                    context.Response.StatusCode = passed ? 200 : 404;
-                    var body = Encoding.UTF8.GetBytes(passed ? "{\"Valid\":true,\"AccessLevel\":1}" : "{}");
-                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    var status = 404;
+                    var body = "{}";
+                    if (context.Request.Url.AbsolutePath == "/api/games/validate")
+                    {
+                        status = 200;
+                        body = $"{{\"Valid\":true,\"GameID\":1,\"AccessLevel\":1,\"UseIonVideoPlayback\":{useIonVideoPlayback.ToString().ToLower()}}}";
+                    }
+                    else if (upstream != null)
+                    {
+                        var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), upstream.BaseAddress + context.Request.Url.PathAndQuery.TrimStart('/'));
+                        if (context.Request.HasEntityBody)
+                        {
+                            request.Content = new StringContent(new StreamReader(context.Request.InputStream).ReadToEnd(), Encoding.UTF8, "application/json");
+                        }
+                        var response = _http.SendAsync(request).Result;
+                        status = (int)response.StatusCode;
+                        body = response.Content.ReadAsStringAsync().Result;
+                    }
+                    context.Response.StatusCode = status;
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                 }
             }) { IsBackground = true }.Start();
@@ -108,7 +126,19 @@ namespace TortaNex.Tests
 
         public GameClient(string key, int port = 12212)
         {
-            _tcp.Connect("127.0.0.1", port);
+            // The server starts listening on its own task.
+            Wait.Until(() =>
+            {
+                try
+                {
+                    _tcp.Connect("127.0.0.1", port);
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            }, "the socket server");
             new Thread(Read) { IsBackground = true }.Start();
             Send(new { Type = "AuthenticationMessage", SecretKey = key, ConnectionVersion = "1.0.0.0", GameType = "Golf", GameVersion = "1.0.0.0", ClientType = "Game", Time = 0 });
         }

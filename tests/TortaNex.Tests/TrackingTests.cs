@@ -8,11 +8,11 @@ namespace TortaNex.Tests
 {
     public class TrackingTests
     {
-        internal static (Core Core, GameClient Client, GameCheckPassed Cloud) StartWithClient(string trackingDevice, string ionDevice = "test", Action<Core> beforeClient = null)
+        internal static (Core Core, GameClient Client, GameCheckPassed Cloud) StartWithClient(string trackingDevice, string ionDevice = "test", Action<Core> beforeClient = null, GameCheckPassed cloud = null)
         {
             DeviceInput.Clear();
             Core.WriteSettings(trackingDevice, ionDevice);
-            var cloud = new GameCheckPassed();
+            cloud ??= new GameCheckPassed();
             var core = Core.Start("RuntimeMode=Normal", cloud.ConfigArg);
             core.Fsi.ValidateConnection(true);
             beforeClient?.Invoke(core);
