@@ -2,6 +2,7 @@ using TortaNex.Client;
 using TortaNex.Client.Messaging;
 using TortaNex.Tracking;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -32,15 +33,23 @@ namespace TortaNex.Connection.Cli
         }
 
         /// <summary>
+        /// Raises the flag. The command that this signal waits for raises it before the command
+        /// goes out, so a reply that arrives before the wait starts is not lost.
+        /// </summary>
+        public void Raise()
+        {
+            Signal = true;
+        }
+
+        /// <summary>
         /// Blocks the calling thread until Complete() clears the flag or the limit passes, and
-        /// returns true only on timeout. The flag is raised here, at the start of the wait, so a
-        /// Complete() that arrives before this call is overwritten and the wait runs to its limit.
+        /// returns true only on timeout. A Complete() that arrived before this call ends the wait
+        /// at once.
         /// </summary>
         public bool WaitForSignalOrTimeout(string mess)
         {
             bool ret = false;
             int count = 0;
-            Signal = true;
             while (Signal)
             {
                 // With Print_period of 10 and 500 ms per pass, the message is printed on the first
@@ -142,8 +151,9 @@ namespace TortaNex.Connection.Cli
 
         public Program()
         {
-            // The client receives this Program instance along with the key, address and port.
-            _cc = new CoreClient("<APP_KEY>", this, "0.0.0.1", 12212);
+            // The client receives this Program instance along with the key, address and port. The
+            // core's address is the CoreAddress setting in the tool's App.config.
+            _cc = new CoreClient("<APP_KEY>", this, ConfigurationManager.AppSettings["CoreAddress"], 12212);
 
             _cc.GeneralMessageReceived += (object client, ReceivedGeneralMessageEventArgs e) =>
             {
@@ -214,6 +224,7 @@ namespace TortaNex.Connection.Cli
 
         public void Connect()
         {
+            ConnectSignal.Raise();
             _cc.Connect();
         }
 
@@ -225,16 +236,21 @@ namespace TortaNex.Connection.Cli
 
         public void StartTracking()
         {
+            // The shot can only come once tracking has started, and may come before its wait.
+            TrackingSignal.Raise();
+            ShotSignal.Raise();
             _cc.SendStartStopTracking(true);
         }
 
         public void StopTracking()
         {
+            TrackingSignal.Raise();
             _cc.SendStartStopTracking(false);
         }
 
         public void SendRightLeftHanded(bool rightHanded)
         {
+            PlayerhandSignal.Raise();
             _cc.SendPlayerRightLeftHanded(rightHanded);
         }
 
@@ -242,11 +258,13 @@ namespace TortaNex.Connection.Cli
         {
             // 10f and the ion flag are passed to SetPuttingMode as given. The console commands
             // always send false for ion.
+            PutmodeSignal.Raise();
             _cc.SetPuttingMode(mode, 10f, ion);
         }
 
         public void GetBoothData()
         {
+            BoothdataSignal.Raise();
             _cc.RequestBoothDataMessage();
         }
 
@@ -291,14 +309,19 @@ namespace TortaNex.Connection.Cli
             Console.WriteLine(ar);
 
             // Handlers and the main thread can all log at once. The writer lock with an
-            // int.MaxValue timeout makes appends to the shared file run one at a time.
+            // int.MaxValue timeout makes appends to the shared file run one at a time; it is
+            // released after the writer is disposed, also when writing fails.
             _fileLock.AcquireWriterLock(int.MaxValue);
+            try
+            {
+                using StreamWriter outputFile = File.AppendText("ClientCliLog.txt");
 
-            using StreamWriter outputFile = File.AppendText("ClientCliLog.txt");
-
-            outputFile.WriteLine(ar);
-
-            _fileLock.ReleaseWriterLock();
+                outputFile.WriteLine(ar);
+            }
+            finally
+            {
+                _fileLock.ReleaseWriterLock();
+            }
         }
 
         private void InputSwitch(string input)
@@ -495,9 +518,7 @@ namespace TortaNex.Connection.Cli
                 }
                 foreach (string input in newAr)
                 {
-                    // The command is sent first, and only then does the wait for its reply start.
-                    // Because the wait raises its flag itself, a reply that lands between these
-                    // two steps is not seen.
+                    // The command raises its signal and is sent; then the wait for its reply starts.
                     p.InputSwitch(input);
                     switch (input)
                     {
