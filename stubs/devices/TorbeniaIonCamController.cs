@@ -138,7 +138,13 @@ public class TorbeniaIonCamController
     {
         try
         {
-            var line = File.ReadAllLines(InputPath).Select(l => l.Split('=')).LastOrDefault(p => p.Length == 2 && p[0].Trim() == key);
+            string text;
+            using (var reader = new StreamReader(new FileStream(InputPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+            {
+                text = reader.ReadToEnd();
+            }
+
+            var line = text.Split('\n').Select(l => l.Split('=')).LastOrDefault(p => p.Length == 2 && p[0].Trim() == key);
             return line != null ? double.Parse(line[1].Trim(), CultureInfo.InvariantCulture) : fallback;
         }
         catch (IOException)
@@ -161,7 +167,8 @@ public class TorbeniaIonCamController
         lock (_state)
         {
             _state[key] = value;
-            File.WriteAllLines(InputPath + ".ion3.state", _state.Select(s => $"{s.Key}={s.Value}"));
+            using var writer = new StreamWriter(new FileStream(InputPath + ".ion3.state", FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete));
+            writer.Write(string.Join("\n", _state.Select(s => $"{s.Key}={s.Value}")));
         }
     }
 }

@@ -9,10 +9,7 @@ namespace TortaNex.Tests
     public class CameraTests
     {
         private static string CameraState(string ionDevice, string key) =>
-            ionDevice == "ion3" ? State(DeviceInput.Path + ".ion3.state", key) : DeviceInput.State(key);
-
-        private static string State(string file, string key) =>
-            File.Exists(file) ? File.ReadAllLines(file).Select(l => l.Split('=')).Where(p => p[0] == key).Select(p => p[1]).LastOrDefault() : null;
+            DeviceInput.State(key, ionDevice == "ion3" ? DeviceInput.Path + ".ion3.state" : DeviceInput.Path + ".state");
 
         [Theory]
         [InlineData("ion2")]

@@ -107,6 +107,8 @@ namespace TortaNex.Tests
             try
             {
                 Fsi.DisconnectSystem(true, false);
+                // Lite mode's disconnect leaves its server up; the next test needs the port.
+                Services.GetRequiredService<ISocketServer>().StopServer();
                 var fileServer = Services.GetRequiredService<IFileTransferServer>();
                 if (fileServer.ServerIsRunning)
                 {

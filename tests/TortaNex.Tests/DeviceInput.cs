@@ -38,12 +38,22 @@ namespace TortaNex.Tests
             Write();
         }
 
-        public static string State(string key)
+        public static string State(string key, string file = Path + ".state")
         {
-            var file = Path + ".state";
-            return File.Exists(file) ? File.ReadAllLines(file).Select(l => l.Split('=')).Where(p => p[0] == key).Select(p => p[1]).LastOrDefault() : null;
+            if (!File.Exists(file))
+            {
+                return null;
+            }
+
+            // The Ion3 stand-in runs in this process, where Mono keeps Windows' file sharing rules.
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+            return reader.ReadToEnd().Split('\n').Select(l => l.Split('=')).Where(p => p[0] == key).Select(p => p[1].Trim()).LastOrDefault();
         }
 
-        private static void Write() => File.WriteAllLines(Path, s_values.Select(v => $"{v.Key}={v.Value}"));
+        private static void Write()
+        {
+            using var writer = new StreamWriter(new FileStream(Path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete));
+            writer.Write(string.Join("\n", s_values.Select(v => $"{v.Key}={v.Value}")));
+        }
     }
 }

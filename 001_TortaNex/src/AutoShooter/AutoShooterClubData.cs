@@ -255,6 +255,8 @@ namespace TortaNex.AutoShooter
             // Serializes before deleting the old file, so a serialization error leaves the
             // previous file in place.
             var intialVals = JsonConvert.SerializeObject(Clubs);
+            // CompileClubs reloads from this content, so it must hold the clubs just saved.
+            _jsonFileContent = intialVals;
             if (File.Exists(_localJsonClubFilePath))
             {
                 File.Delete(_localJsonClubFilePath);
