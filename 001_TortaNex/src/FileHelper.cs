@@ -142,9 +142,8 @@ public class FileHelper
             var currentVersion = new Version(ver.FileVersion);
             var minimumVersion = new Version(_minimumIon3Version);
 
-            // The comparison is strict, so a library exactly at the minimum version is reported as
-            // not valid.
-            valid = currentVersion > minimumVersion;
+            // A library at exactly the minimum version is valid.
+            valid = currentVersion >= minimumVersion;
             _logger.LogDebug($"{ionDevice} Version: {currentVersion}. Required minimum version: {minimumVersion}");
         }
         else

@@ -284,6 +284,7 @@ namespace TortaNex
             }
             else
             {
+                _trackingCalculationMode = TrackingCalculationMode.GolfShot;
                 _tracksOnly = tracksOnly;
             }
 
@@ -415,7 +416,7 @@ namespace TortaNex
                     _mainForm.BeginInvoke((MethodInvoker) delegate
                     {
                         _mainForm.UpdateStatus(statusMessage);
-                        _mainForm.DisableButtons(true, false);
+                        _mainForm.DisableButtons(false, false);
                         _mainForm.UpdateTrackingMode(_tracks == ShotDetectionType.Dsp ? "DSP" : "Linescan");
                         _mainForm.SetInitialized(initGood);
                     });
@@ -1795,6 +1796,7 @@ namespace TortaNex
             {
                 _launchMonitorHandler = new LaunchMonitorHandler(this);
                 _launchMonitorHandler.ShotDataReceived += ShotDataReceived;
+                _launchMonitorHandler.BallStatusChanged += IonBallStatusChanged;
             }
 
             _launchMonitorHandler.AssignConnection(client);
@@ -2701,7 +2703,7 @@ namespace TortaNex
                 _tracks = ShotDetectionType.LaunchMonitor;
 
                 // The launch monitor handler is created once and reused. It may already exist from
-                // AssignLaunchMonitorClient, where no ball-status handler is attached.
+                // AssignLaunchMonitorClient.
                 if (_launchMonitorHandler == null)
                 {
                     _launchMonitorHandler = new LaunchMonitorHandler(this);
@@ -2904,6 +2906,10 @@ namespace TortaNex
             {
                 _trackShotMessage = CalculateMultiSportShot(shotMessage);
             }
+            else
+            {
+                _trackShotMessage = shotMessage;
+            }
 
             // Only the tracks message is stamped with the sim id here. Camera updates get it from
             // the tracks copy in CalculateGolfShot.
@@ -2934,6 +2940,10 @@ namespace TortaNex
                 if (_trackingCalculationMode == TrackingCalculationMode.GolfShot && _tracks != ShotDetectionType.LaunchMonitor)
                 {
                     _cameraShotMessage = CalculateGolfShot(shotMessage, true);
+                }
+                else if (_tracks == ShotDetectionType.LaunchMonitor)
+                {
+                    _cameraShotMessage = shotMessage;
                 }
 
                 _fullShotMessage.CamMessage = _cameraShotMessage;

@@ -292,12 +292,12 @@ namespace TortaNex
             out double velZ
         )
         {
-            // The horizontal speed is the full speed times cos of the launch angle. vy below also
-            // takes this horizontal speed times sin of the angle, not the full speed.
+            // The horizontal speed is the full speed times cos of the launch angle; vy is the full
+            // speed times sin of the angle.
             var speed = ballSpeedMPH * MilesPerHourToInchesPerSecond * Math.Cos(launchAngleDegrees * DegreesToRadians);
             var vz = speed * Math.Cos(ballDirectionDegrees * DegreesToRadians);
             var vx = speed * Math.Sin(ballDirectionDegrees * DegreesToRadians);
-            var vy = speed * Math.Sin(launchAngleDegrees * DegreesToRadians);
+            var vy = ballSpeedMPH * MilesPerHourToInchesPerSecond * Math.Sin(launchAngleDegrees * DegreesToRadians);
             //Calculate shot values at the screenframe
             var time1 = teeToScreenDistanceInches / vz;
 

@@ -124,7 +124,7 @@ namespace TortaNex.Tests
 
         public bool Closed { get; private set; }
 
-        public GameClient(string key, int port = 12212)
+        public GameClient(string key, string gameType = "Golf", int port = 12212)
         {
             // The server starts listening on its own task.
             Wait.Until(() =>
@@ -140,7 +140,7 @@ namespace TortaNex.Tests
                 }
             }, "the socket server");
             new Thread(Read) { IsBackground = true }.Start();
-            Send(new { Type = "AuthenticationMessage", SecretKey = key, ConnectionVersion = "1.0.0.0", GameType = "Golf", GameVersion = "1.0.0.0", ClientType = "Game", Time = 0 });
+            Send(new { Type = "AuthenticationMessage", SecretKey = key, ConnectionVersion = "1.0.0.0", GameType = gameType, GameVersion = "1.0.0.0", ClientType = "Game", Time = 0 });
         }
 
         public static string NewKey() => "test-key-" + Guid.NewGuid().ToString("N");

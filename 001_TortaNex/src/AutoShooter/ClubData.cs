@@ -133,7 +133,7 @@ namespace TortaNex.AutoShooter
             // Velocity Calculations
             double velocityZ = (magForCosCalcs * Math.Cos(ballDirectionDegrees * 0.0174533f));
             double velocityX = (magForCosCalcs * Math.Sin(ballDirectionDegrees * 0.0174533f));
-            double velocityY = (magForCosCalcs * Math.Sin(launchAngleDegrees * 0.0174533f));
+            double velocityY = (velocityInInchesPerSecond * Math.Sin(launchAngleDegrees * 0.0174533f));
 
             // Time of collision
             double gravity = -386.09f;

@@ -175,7 +175,7 @@ namespace TortaNex.Config
                     DedicatedNetworkAssignment = json.ContainsKey("DedicatedNetworkAssignment") ? json.Property("DedicatedNetworkAssignment").Value.ToString() : DedicatedNetworkAssignment;
                     DualIon = json.ContainsKey("DualIon") ? bool.Parse(json.Property("DualIon").Value.ToString()) : DualIon;
                     UseIon3PostShotScreen = json.ContainsKey("UseIon3PostShotScreen") ? bool.Parse(json.Property("UseIon3PostShotScreen").Value.ToString()) : UseIon3PostShotScreen;
-                    FovOffsetOverrideValue = json.ContainsKey("FovOffsetOverride") ? float.Parse(json.Property("FovOffsetOverride").Value.ToString()) : FovOffsetOverrideValue;
+                    FovOffsetOverrideValue = json.ContainsKey("FovOffsetOverrideValue") ? float.Parse(json.Property("FovOffsetOverrideValue").Value.ToString()) : FovOffsetOverrideValue;
                     UpdateMessageFallbackDelay = json.ContainsKey("UpdateMessageFallbackDelay") ? int.Parse(json.Property("UpdateMessageFallbackDelay").Value.ToString()) : UpdateMessageFallbackDelay;
                     RequireIonArmedTracks = json.ContainsKey("RequireIonArmedTracks") ? bool.Parse(json.Property("RequireIonArmedTracks").Value.ToString()) : RequireIonArmedTracks;
                     RequireIonArmedLinescan = json.ContainsKey("RequireIonArmedLinescan") ? bool.Parse(json.Property("RequireIonArmedLinescan").Value.ToString()) : RequireIonArmedLinescan;
@@ -274,6 +274,11 @@ namespace TortaNex.Config
                 TrackingConfig.imageHeight = data.ImageHeight;
                 IonDevice = data.IonVersion;
                 IonPuttingMode = ParseIonPuttingMode(data.PuttingState);
+                // As in the database branch, the putting distance applies in Short mode only.
+                if (IonPuttingMode == IonPuttingModeType.Short)
+                {
+                    IonPuttingAutoDistance = data.PuttingAmount;
+                }
                 TrackingConfig.TeeToScreen = data.TeeToScreen;
                 TrackingConfig.IonEnabled = data.IonEnabled;
                 TrackingConfig.CenterlineOffset = data.IonOffset;

@@ -638,14 +638,16 @@ namespace TortaNex.Tracking.Shot
                 {
                     _logger.LogDebug("OnBallDataAvailable ball data received, but a game client isn't currently connected and/or the ion handler isn't allowing shots");
 
-                    // A rejected trigger re-arms tracking after 100 ms on a background task. The
-                    // return value is only logged.
+                    // A rejected trigger re-arms tracking after 100 ms on a background task. A
+                    // failed re-arm is logged.
                     Task.Run(() =>
                     {
                         Task.Delay(100).Wait();
                         int startResult = StartWaitingForShot();
                         switch (startResult)
                         {
+                            case 1:
+                                break;
                             case 0:
                                 _logger.LogError("The dsp handler is not initialized or is already waiting for a shot");
                                 break;

@@ -20,7 +20,7 @@ namespace TortaNex.Tracking.Shot
         private IClient _connection;
         
         /// <summary>
-        /// Only ever set to false here, in Shutdown.
+        /// Set by AssignConnection, cleared by Shutdown.
         /// </summary>
         public bool Connected { get; private set; }
 
@@ -44,8 +44,11 @@ namespace TortaNex.Tracking.Shot
         public void AssignConnection(IClient client)
         {
             // Must be set before any send and before Shutdown, because both go through _connection
-            // without a null check.
+            // without a null check. An assigned client makes the launch monitor connected and
+            // ready.
             _connection = client;
+            Connected = true;
+            Ready = true;
         }
 
         /// <summary>

@@ -405,10 +405,10 @@ public class Ion2Handler : ISwingHandler, IDisposable
                     DisableIONPuttingCam();
                 }
             }
-            else
+            else if (enabled)
             {
-                // When putting is not initialised, this initialises it and enables the camera, so
-                // enabled = false has no effect in this path.
+                // Putting is initialised the first time it is enabled, which also enables the
+                // camera.
                 InitializeIonPutting(rightHanded);
             }
         }
