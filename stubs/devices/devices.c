@@ -58,19 +58,32 @@ static const char *input_path(void)
     return path && *path ? path : "/tmp/tortanex-device.txt";
 }
 
-/* The value of key in the input file, or fallback when the file or the key is missing. */
+/* The value of key in text (the input file's lines), or fallback when the key is missing. */
+static double lookup(const char *text, const char *key, double fallback)
+{
+    char name[128];
+    double value, result = fallback;
+    for (const char *line = text; line && *line; line = strchr(line, '\n') ? strchr(line, '\n') + 1 : NULL)
+        if (sscanf(line, " %127[^= \n] = %lf", name, &value) == 2 && strcmp(name, key) == 0)
+            result = value;
+    return result;
+}
+
+/* The whole input file at once, so that one reading sees one version of it. */
+static void read_input(char *text, size_t size)
+{
+    FILE *f = fopen(input_path(), "r");
+    size_t n = f ? fread(text, 1, size - 1, f) : 0;
+    text[n] = 0;
+    if (f)
+        fclose(f);
+}
+
 static double input(const char *key, double fallback)
 {
-    char line[256], name[128];
-    double value, result = fallback;
-    FILE *f = fopen(input_path(), "r");
-    if (!f)
-        return fallback;
-    while (fgets(line, sizeof line, f))
-        if (sscanf(line, " %127[^= ] = %lf", name, &value) == 2 && strcmp(name, key) == 0)
-            result = value;
-    fclose(f);
-    return result;
+    char text[8192];
+    read_input(text, sizeof text);
+    return lookup(text, key, fallback);
 }
 
 static void write_state(void)
@@ -84,38 +97,40 @@ static void write_state(void)
     fclose(f);
 }
 
-static void read_shot(void)
+static void read_shot(const char *text)
 {
-    shot_ball.pos_screen_x = input("screen_x", 0);
-    shot_ball.pos_screen_y = input("screen_y", 0);
-    shot_ball.vel_x = input("vel_x", 0);
-    shot_ball.vel_y = input("vel_y", 0);
-    shot_ball.vel_z = input("vel_z", 0);
-    shot_ball.backspin = (int)input("backspin", 0);
-    shot_ball.tee_x = input("tee_x", 0);
-    shot_ball.tee_y = input("tee_y", 0);
-    shot_ball.screen_x = input("frame_x", shot_ball.pos_screen_x);
-    shot_ball.screen_y = input("frame_y", shot_ball.pos_screen_y);
-    shot_bounce.hookslice = (int)input("hookslice", 0);
-    shot_bounce.rebound_x = input("rebound_x", 0);
-    shot_bounce.rebound_y = input("rebound_y", 0);
-    shot_bounce.time_from_tee_to_screen = input("time_tee_to_screen", 0);
-    shot_bounce.time_from_screen_to_rebound = input("time_screen_to_rebound", 0);
-    linescan_width = input("tracking_width", 0);
+    shot_ball.pos_screen_x = lookup(text, "screen_x", 0);
+    shot_ball.pos_screen_y = lookup(text, "screen_y", 0);
+    shot_ball.vel_x = lookup(text, "vel_x", 0);
+    shot_ball.vel_y = lookup(text, "vel_y", 0);
+    shot_ball.vel_z = lookup(text, "vel_z", 0);
+    shot_ball.backspin = (int)lookup(text, "backspin", 0);
+    shot_ball.tee_x = lookup(text, "tee_x", 0);
+    shot_ball.tee_y = lookup(text, "tee_y", 0);
+    shot_ball.screen_x = lookup(text, "frame_x", shot_ball.pos_screen_x);
+    shot_ball.screen_y = lookup(text, "frame_y", shot_ball.pos_screen_y);
+    shot_bounce.hookslice = (int)lookup(text, "hookslice", 0);
+    shot_bounce.rebound_x = lookup(text, "rebound_x", 0);
+    shot_bounce.rebound_y = lookup(text, "rebound_y", 0);
+    shot_bounce.time_from_tee_to_screen = lookup(text, "time_tee_to_screen", 0);
+    shot_bounce.time_from_screen_to_rebound = lookup(text, "time_screen_to_rebound", 0);
+    linescan_width = lookup(text, "tracking_width", 0);
 }
 
 /* Watches the input file while a device is armed and fires each new shot. */
 static void *watch(void *unused)
 {
+    static char text[8192];
     (void)unused;
     while (watching) {
         usleep(50000);
-        double shot = input("shot", 0);
+        read_input(text, sizeof text);
+        double shot = lookup(text, "shot", 0);
         pthread_mutex_lock(&lock);
         int fire = shot > last_shot && (dsp_armed || linescan_armed || (ion2_putting_cb && strcmp(ion2_putting, "off") != 0));
         if (fire) {
             last_shot = shot;
-            read_shot();
+            read_shot(text);
         }
         int dsp = fire && dsp_armed;
         ball_cb_t ball = dsp_ball_cb;
@@ -131,7 +146,7 @@ static void *watch(void *unused)
             bounce(0);
         }
         if (fire && putt) {
-            putting_data_t p = { (float)input("putt_direction", 0), (float)input("putt_speed", 0), 3 };
+            putting_data_t p = { (float)lookup(text, "putt_direction", 0), (float)lookup(text, "putt_speed", 0), 3 };
             putt(p);
         }
     }

@@ -53,7 +53,9 @@ namespace TortaNex.Tests
         private static void Write()
         {
             using var writer = new StreamWriter(new FileStream(Path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete));
-            writer.Write(string.Join("\n", s_values.Select(v => $"{v.Key}={v.Value}")));
+            // The shot number goes last: a device that reads the file while it is written sees the
+            // new shot only with all its values.
+            writer.Write(string.Join("\n", s_values.OrderBy(v => v.Key == "shot").Select(v => $"{v.Key}={v.Value}")));
         }
     }
 }
