@@ -143,15 +143,15 @@ namespace TortaNex.Ui
             BallStatusButton.Click += (s, e) => Fsi.TriggerIonBallStatusFromLite(101, (double)BallOffsetInput.Value);
         }
 
-        public void NewCSVLogLine(string line) => OnUi(() => CsvLogListBox.TopIndex = CsvLogListBox.Items.Add(line));
+        public void NewCSVLogLine(string line) => this.OnUi(() => CsvLogListBox.TopIndex = CsvLogListBox.Items.Add(line));
 
-        public void DisplayShotInfo(CSVShot shot, int shotNumber, int shotCount) => OnUi(() =>
+        public void DisplayShotInfo(CSVShot shot, int shotNumber, int shotCount) => this.OnUi(() =>
             CsvShotLabel.Text = $"{shotNumber}/{shotCount} {shot.ClubName}: {shot.BallSpeed} mph, {shot.LaunchAngle}°, fired {shot.ShotCounter}x, carry {shot.Carry_TORBENIA} ({shot.Carry_E6})");
 
         /// <summary>
         /// True unlocks the previous and next buttons, false locks them until a result arrives.
         /// </summary>
-        public void ToggleCycleButtonLock(bool unlocked) => OnUi(() =>
+        public void ToggleCycleButtonLock(bool unlocked) => this.OnUi(() =>
         {
             PreviousShotButton.Enabled = unlocked;
             NextShotButton.Enabled = unlocked;
@@ -160,7 +160,7 @@ namespace TortaNex.Ui
         /// <summary>
         /// A client's shot-complete: the result of a fired CSV shot is recorded with it.
         /// </summary>
-        public void UpdateShotCompleteValues(float carry, float total) => OnUi(() =>
+        public void UpdateShotCompleteValues(float carry, float total) => this.OnUi(() =>
         {
             ShotCompleteLabel.Text = $"Carry {carry}, total {total}";
             if (_csvShooter.CSVShotFired)
@@ -207,19 +207,6 @@ namespace TortaNex.Ui
             control.SetBounds(x, y, 200, 24);
             Controls.Add(control);
             y += 28;
-        }
-
-        // Before the window has a handle there is no UI thread to go to, and the call runs here.
-        private void OnUi(Action action)
-        {
-            if (InvokeRequired)
-            {
-                BeginInvoke(action);
-            }
-            else
-            {
-                action();
-            }
         }
     }
 }

@@ -105,20 +105,20 @@ namespace TortaNex.Ui
             };
         }
 
-        public void UpdateStatus(string status) => OnUi(() => StatusLabel.Text = status);
+        public void UpdateStatus(string status) => this.OnUi(() => StatusLabel.Text = status);
 
-        public void UpdateBallStatus(string status) => OnUi(() => BallStatusLabel.Text = status);
+        public void UpdateBallStatus(string status) => this.OnUi(() => BallStatusLabel.Text = status);
 
-        public void UpdateTrackingMode(string mode) => OnUi(() => TrackingModeLabel.Text = mode);
+        public void UpdateTrackingMode(string mode) => this.OnUi(() => TrackingModeLabel.Text = mode);
 
-        public void SetInitialized(bool initialized) => OnUi(() => InitializedLabel.Text = initialized ? "Initialized" : "Not initialized");
+        public void SetInitialized(bool initialized) => this.OnUi(() => InitializedLabel.Text = initialized ? "Initialized" : "Not initialized");
 
-        public void SetArmed(bool armed) => OnUi(() => ArmedLabel.Text = armed ? "Armed" : "Not armed");
+        public void SetArmed(bool armed) => this.OnUi(() => ArmedLabel.Text = armed ? "Armed" : "Not armed");
 
         /// <summary>
         /// True disables that button, false enables it.
         /// </summary>
-        public void DisableButtons(bool initialize, bool disconnect) => OnUi(() =>
+        public void DisableButtons(bool initialize, bool disconnect) => this.OnUi(() =>
         {
             InitializeButton.Enabled = !initialize;
             DisconnectButton.Enabled = !disconnect;
@@ -134,16 +134,16 @@ namespace TortaNex.Ui
         {
             _totalShots = increment ? _totalShots + 1 : 0;
             var total = _totalShots;
-            OnUi(() => TotalShotsLabel.Text = $"Shots: {total}");
+            this.OnUi(() => TotalShotsLabel.Text = $"Shots: {total}");
         }
 
         public void LogShotMessage(ShotMessage shotMessage, string source) => AddShotLogLine($"{source}: {JsonConvert.SerializeObject(shotMessage)}");
 
         public void LogShotCompleteMessage(ShotCompleteMessage shotComplete, ShotMessage camMessage) => AddShotLogLine($"ShotComplete: {JsonConvert.SerializeObject(shotComplete)} for {JsonConvert.SerializeObject(camMessage)}");
 
-        public void AddClientToList(IClient client) => OnUi(() => ClientListBox.Items.Add(client));
+        public void AddClientToList(IClient client) => this.OnUi(() => ClientListBox.Items.Add(client));
 
-        public void RemoveClientFromList(IClient client) => OnUi(() =>
+        public void RemoveClientFromList(IClient client) => this.OnUi(() =>
         {
             for (var i = ClientListBox.Items.Count - 1; i >= 0; i--)
             {
@@ -154,23 +154,23 @@ namespace TortaNex.Ui
             }
         });
 
-        public void SetNodeConnected(bool connected) => OnUi(() => NodeLabel.Text = connected ? "Node connected" : "No node");
+        public void SetNodeConnected(bool connected) => this.OnUi(() => NodeLabel.Text = connected ? "Node connected" : "No node");
 
-        public void DisplayToast(string title, string text, ToolTipIcon icon, int timeout) => OnUi(() =>
+        public void DisplayToast(string title, string text, ToolTipIcon icon, int timeout) => this.OnUi(() =>
         {
             NotifyIcon.Visible = true;
             NotifyIcon.ShowBalloonTip(timeout, title, text, icon);
         });
 
-        public void DisplayTestingModeLabel(bool on) => OnUi(() => TestingModeLabel.Visible = on);
+        public void DisplayTestingModeLabel(bool on) => this.OnUi(() => TestingModeLabel.Visible = on);
 
-        public void DisplayIon3DebugModeLabel(bool on) => OnUi(() => Ion3DebugModeLabel.Visible = on);
+        public void DisplayIon3DebugModeLabel(bool on) => this.OnUi(() => Ion3DebugModeLabel.Visible = on);
 
-        public void DisplayMessageDebugging(bool on) => OnUi(() => MessageDebuggingLabel.Visible = on);
+        public void DisplayMessageDebugging(bool on) => this.OnUi(() => MessageDebuggingLabel.Visible = on);
 
-        public void DisplayDebuggingMode(bool on) => OnUi(() => DebuggingModeLabel.Visible = on);
+        public void DisplayDebuggingMode(bool on) => this.OnUi(() => DebuggingModeLabel.Visible = on);
 
-        public void DisplayOutdatedVersionsDialog(List<SoftwareVersionCheckData> softwareRequirements) => OnUi(() =>
+        public void DisplayOutdatedVersionsDialog(List<SoftwareVersionCheckData> softwareRequirements) => this.OnUi(() =>
         {
             var list = new ListBox { Dock = DockStyle.Fill };
             foreach (var requirement in softwareRequirements)
@@ -187,7 +187,7 @@ namespace TortaNex.Ui
         /// Shows the forced-armed settings of the loaded configuration; there are none to show
         /// before the system interface is set.
         /// </summary>
-        public void UpdateForcedArmedTriggerToggles() => OnUi(() =>
+        public void UpdateForcedArmedTriggerToggles() => this.OnUi(() =>
         {
             if (Fsi?.TortaNexSettings != null)
             {
@@ -196,7 +196,7 @@ namespace TortaNex.Ui
             }
         });
 
-        public void ExitApp(bool forceHardKill) => OnUi(() =>
+        public void ExitApp(bool forceHardKill) => this.OnUi(() =>
         {
             if (forceHardKill)
             {
@@ -237,19 +237,6 @@ namespace TortaNex.Ui
             }
         }
 
-        private void AddShotLogLine(string line) => OnUi(() => ShotLogListBox.TopIndex = ShotLogListBox.Items.Add(line));
-
-        // Before the window has a handle there is no UI thread to go to, and the call runs here.
-        private void OnUi(Action action)
-        {
-            if (InvokeRequired)
-            {
-                BeginInvoke(action);
-            }
-            else
-            {
-                action();
-            }
-        }
+        private void AddShotLogLine(string line) => this.OnUi(() => ShotLogListBox.TopIndex = ShotLogListBox.Items.Add(line));
     }
 }
