@@ -14,7 +14,7 @@ namespace TortaNex.Tests
         private static readonly string ToolExe = Path.Combine(Core.RepoRoot, "002_TortaNexConnectionCli", "bin", "Debug", "net48", "TortaNex.Connection.Cli.exe");
 
         private static Process StartTool(string folder, string arguments) =>
-            Process.Start(new ProcessStartInfo("mono", $"\"{ToolExe}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = folder });
+            Process.Start(new ProcessStartInfo("mono", $"\"{ToolExe}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = folder });
 
         private static string NewFolder()
         {
@@ -85,6 +85,19 @@ namespace TortaNex.Tests
             Assert.Contains("Error: Invalid argument found \"fire\"", output);
             Assert.DoesNotContain("CoreClient.Connect() called", output);
             Assert.Equal(0, core.OnUi(() => core.MainForm.ClientListBox.Items.Count));
+        }
+
+        [Fact]
+        public void Without_a_core_the_connection_failure_is_logged_and_ends_as_a_connection_timeout()
+        {
+            using var tool = StartTool(NewFolder(), "-auto c d");
+            var output = tool.StandardOutput.ReadToEnd();
+            Assert.True(tool.WaitForExit(120000));
+
+            Assert.Equal(1, tool.ExitCode);
+            Assert.Contains("Connection failed", output);
+            Assert.Contains("Timeout waiting for Connection message response", output);
+            Assert.DoesNotContain("Unhandled Exception", output + tool.StandardError.ReadToEnd());
         }
 
         [Fact]

@@ -37,6 +37,7 @@ namespace TortaNex.Tests
             client.WaitFor(m => (string)m["Type"] == "response" && (string)m["Command"] == "initialize" && (string)m["Message"] == "good", "initialize good");
             Assert.Equal(1, (int)client.WaitFor("boothData")["SimID"]);
             Wait.Until(() => core.OnUi(() => core.MainForm.ClientListBox.Items.Count) == 1, "the client in the list");
+            Assert.Matches(@"^\d+: Game 127\.0\.0\.1$", core.OnUi(() => core.MainForm.ClientListBox.GetItemText(core.MainForm.ClientListBox.Items[0])));
             Assert.False(client.Closed);
         }
 

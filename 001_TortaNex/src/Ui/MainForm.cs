@@ -42,7 +42,7 @@ namespace TortaNex.Ui
         internal readonly CheckBox ValnoLorDirectCheckBox = new CheckBox { Text = "ValnoLor direct" };
         internal readonly CheckBox RequireIonArmedTracksCheckBox = new CheckBox { Text = "Require Ion armed (tracks)" };
         internal readonly CheckBox RequireIonArmedLinescanCheckBox = new CheckBox { Text = "Require Ion armed (linescan)" };
-        internal readonly ListBox ClientListBox = new ListBox();
+        internal readonly ListBox ClientListBox = new ListBox { FormattingEnabled = true };
         internal readonly ListBox ShotLogListBox = new ListBox { HorizontalScrollbar = true };
         internal readonly ListBox LogListBox = new ListBox { HorizontalScrollbar = true };
         internal readonly NotifyIcon NotifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = "TortaNex" };
@@ -200,6 +200,7 @@ namespace TortaNex.Ui
         {
             if (forceHardKill)
             {
+                NotifyIcon.Dispose();
                 Environment.Exit(0);
             }
 

@@ -50,10 +50,24 @@ namespace TortaNex.Client
             _port = port;
         }
 
+        /// <summary>
+        /// A connection that fails here or in a later send is told through ErrorMessageReceived,
+        /// not thrown, so the owner's wait for the reply times out.
+        /// </summary>
         public void Connect()
         {
-            _tcpClient = new TcpClient(_address, _port);
+            _tcpClient = new TcpClient();
             var tcpClient = _tcpClient;
+            try
+            {
+                tcpClient.Connect(_address, _port);
+            }
+            catch (SocketException ex)
+            {
+                ReportConnectionFailure(ex);
+                return;
+            }
+
             new Thread(() => Receive(tcpClient)) { IsBackground = true, Name = "CoreClient" }.Start();
             Send(new AuthenticationMessage
             {
@@ -121,11 +135,21 @@ namespace TortaNex.Client
         private void Send(object message)
         {
             var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
-            lock (_sendLock)
+            try
             {
-                _tcpClient.GetStream().Write(bytes, 0, bytes.Length);
+                lock (_sendLock)
+                {
+                    _tcpClient.GetStream().Write(bytes, 0, bytes.Length);
+                }
+            }
+            catch (Exception ex)
+            {
+                ReportConnectionFailure(ex);
             }
         }
+
+        private void ReportConnectionFailure(Exception ex) =>
+            ErrorMessageReceived?.Invoke(_owner, new ReceivedErrorCommMessageEventArgs { Data = new ErrorCommMessage("Connection failed: " + ex.Message, "0", 0, true, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) });
 
         private void Receive(TcpClient tcpClient)
         {
