@@ -198,9 +198,9 @@ namespace TortaNex.Ui
 
         public void ExitApp(bool forceHardKill) => this.OnUi(() =>
         {
+            NotifyIcon.Dispose();
             if (forceHardKill)
             {
-                NotifyIcon.Dispose();
                 Environment.Exit(0);
             }
 
