@@ -302,7 +302,7 @@ namespace TortaNex.Connection.Cli
         private static void LogString(string s)
         {
             // The timestamp uses local time.
-            var t = new { Time = DateTime.Now.ToString("yyyy-MM-dd_hh:mm:ss"), S = s };
+            var t = new { Time = DateTime.Now.ToString("yyyy-MM-dd_HH:mm:ss"), S = s };
 
             string ar = $"{t.Time} - {t.S}";
 
