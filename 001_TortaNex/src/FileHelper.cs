@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using TortaNex.Config;
 using TortaNex.Handlers;
@@ -266,8 +267,8 @@ public class FileHelper
 
     /// <summary>
     /// Returns 0 when the file is missing or the value does not parse. A missing key returns the
-    /// IniFile placeholder "999999", which parses and is returned as-is. Parsing uses the current
-    /// culture.
+    /// IniFile placeholder "999999", which parses and is returned as-is. The value has a dot
+    /// decimal on any machine.
     /// </summary>
     public static float GetBallSizeFromGameIni(string path)
     {
@@ -281,7 +282,7 @@ public class FileHelper
             {
                 try
                 {
-                    ballWidth = float.Parse(ballSize);
+                    ballWidth = float.Parse(ballSize, CultureInfo.InvariantCulture);
                 }
                 catch (FormatException)
                 {

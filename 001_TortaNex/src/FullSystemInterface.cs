@@ -12,6 +12,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
@@ -360,7 +361,7 @@ namespace TortaNex
                 {
                     if (!_cameraInitialized)
                     {
-                        ionInitSuccess = InitializeCamera(tracksOnly);
+                        ionInitSuccess = InitializeCamera(_tracksOnly);
 
                         if (!ionInitSuccess)
                         {
@@ -381,7 +382,7 @@ namespace TortaNex
 
             // In tracks-only mode the camera result is ignored. Otherwise both tracks and camera
             // must initialise for the system to be reported as good.
-            initGood = tracksOnly ? trackInitSuccess : trackInitSuccess && ionInitSuccess;
+            initGood = _tracksOnly ? trackInitSuccess : trackInitSuccess && ionInitSuccess;
 
             //send initialized status to clients
             _server.Broadcast(JsonConvert.SerializeObject(new StandardMessage("response", initGood ? "good" : "error", "initialize")), true);
@@ -396,7 +397,7 @@ namespace TortaNex
 
                 if (!_liteMode)
                 {
-                    _managedGames.UpdateBoothDataToManagedGames();
+                    _managedGames?.UpdateBoothDataToManagedGames();
                 }                
 
                 _systemState = 2;
@@ -406,7 +407,7 @@ namespace TortaNex
                 _server.Broadcast(JsonConvert.SerializeObject(new StandardMessage("error", "Failed to initialize tracking system.", errorCode.ToString())), true);
                 _systemState = 0;
                 statusMessage = "Not Initialized";
-                logMessage = tracksOnly ? "Failed to initialize tracking system." : "Failed to initialize tracking system or camera.";
+                logMessage = _tracksOnly ? "Failed to initialize tracking system." : "Failed to initialize tracking system or camera.";
             }
             
             if (!_liteMode)
@@ -669,6 +670,7 @@ namespace TortaNex
             catch (Exception ex)
             {
                 _logger.LogError("A(n) {ExceptionType} was caught while disconnecting the tracking system. Details: {@Exception}", ex.GetType(), ex);
+                IsShuttingDown = false;
             }
         }
 
@@ -1924,13 +1926,13 @@ namespace TortaNex
                 _valnoLorHandler.IsInIonPuttingMode = isIonPutting;
             }
 
-            // _managedGames must already exist, which happens only after ValidateConnection
-            // succeeds. Calling this earlier throws.
-            _managedGames.SetIonPutting(isIonPutting);
+            // _managedGames exists only after ValidateConnection succeeds, and lite mode has
+            // neither it nor the main form.
+            _managedGames?.SetIonPutting(isIonPutting);
 
             _logger.LogDebug(logMessage);
 
-            _mainForm.UpdateTrackingMode(displayMode);
+            _mainForm?.UpdateTrackingMode(displayMode);
 
             _isInIonPuttingMode = isIonPutting;
             
@@ -2834,12 +2836,12 @@ namespace TortaNex
                     break;
                 case "setputtingmode":
 
-                    // The expected payload is "bool-float-bool", for example "true-12.5-false".
-                    // Malformed input makes Parse throw here, after the acknowledgement has
-                    // already been sent.
+                    // The expected payload is "bool-float-bool", for example "true-12.5-false",
+                    // with a dot decimal on any machine. Malformed input makes Parse throw here,
+                    // after the acknowledgement has already been sent.
                     var putting = e.Message.Split('-');
                     bool isPuttingMode = bool.Parse(putting[0]);
-                    float distanceToPin = float.Parse(putting[1]);
+                    float distanceToPin = float.Parse(putting[1], CultureInfo.InvariantCulture);
                     bool forceIonPutting = bool.Parse(putting[2]);
                     SetIonPuttingMode(isPuttingMode, distanceToPin, forceIonPutting);
                     break;
@@ -2888,12 +2890,12 @@ namespace TortaNex
             _startTrackingCommandReceived = false;
             _swingCatHandler.SendShotBegin();
 
-            _fullShotMessage = new FullShotMessage();
-            // The per-shot state is replaced here. Any camera data still held from a previous shot
-            // is discarded, and _firstPassCamData is reset so the next update is treated as the
-            // first.
+            // The per-shot state is replaced here, and _firstPassCamData is reset so the next
+            // update is treated as the first. A camera update for this shot that arrived before
+            // the tracks message is parked in _fullShotMessage and kept.
+            _fullShotMessage = _updateMessageReady ? _fullShotMessage : new FullShotMessage();
             _trackShotMessage = new ShotMessage();
-            _firstPassCamData = false;
+            _firstPassCamData = _updateMessageReady;
 
 
             // Launch monitor data is passed through unchanged in golf mode, without ShotID, spin
@@ -3213,7 +3215,7 @@ namespace TortaNex
 
         private void InitializeSystemAfterFileResyncCall()
         {
-            InitializeSystem(_tracksOnly, _internalTesting, _launchSwingViewer, _camUsed, _processName);
+            InitializeSystem(_tracksOnly, _internalTesting, _launchSwingViewer, _camUsed, _processName, TortaNexSettings.SportTargetType);
         }
 
         private void LiteModeSetup()

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 // ReSharper disable LocalVariableHidesMember
 // ReSharper disable InconsistentNaming
 namespace TortaNex
@@ -44,7 +45,7 @@ namespace TortaNex
         {
             try
             {
-                s_fudgeOffset = float.Parse(val);
+                s_fudgeOffset = float.Parse(val, CultureInfo.InvariantCulture);
             }
             catch (FormatException)
             {
@@ -302,7 +303,7 @@ namespace TortaNex
             var time1 = teeToScreenDistanceInches / vz;
 
             //Calculate shot vaues about 1/2 foot down range
-            var vy1 = vy - time1 * MathHelper.GravityInInchesPerSecond;
+            var vy1 = vy + time1 * MathHelper.GravityInInchesPerSecond;
 
             //Calculate ball position at the frame.
             screenCollisionX = simWidthInches * 0.5 + vx * time1;
@@ -397,8 +398,7 @@ namespace TortaNex
             //Convert the epoch to date time offsets
             var datetimeOffset1 = DateTimeOffset.FromUnixTimeMilliseconds(source);
             var datetimeOffset2 = DateTimeOffset.FromUnixTimeMilliseconds(compareTo);
-            // Compares full timestamps, not calendar days, despite the method name.
-            return datetimeOffset1 >= datetimeOffset2;
+            return datetimeOffset1.Date >= datetimeOffset2.Date;
         }
 
         /// <summary>

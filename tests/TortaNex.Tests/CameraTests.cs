@@ -87,7 +87,7 @@ namespace TortaNex.Tests
         }
 
         [Fact]
-        public void An_ion3_shot_complete_saves_the_swing_video_which_the_client_downloads()
+        public void An_ion3_shot_complete_saves_the_swing_video_which_the_client_downloads_or_gives_an_estimate_back()
         {
             var (core, client, cloud) = TrackingTests.StartWithClient("dsp2", "ion3", cloud: new GameCheckPassed(useIonVideoPlayback: true));
             using (cloud)
@@ -111,6 +111,17 @@ namespace TortaNex.Tests
                 var video = new StreamReader(download.GetStream()).ReadToEnd();
                 Assert.Equal(File.ReadAllText((string)eif["Message"]), video);
                 Assert.Contains("backspin 3900", video);
+
+                // The next result has no backspin: an estimate goes out instead, and the shot
+                // complete gives it back to the camera.
+                client.Clear();
+                client.Command("trackingstart");
+                Wait.Until(() => CameraState("ion3", "looking") == "true", "the camera looking again");
+                DeviceInput.Shot(("vel_y", 300), ("vel_z", 1800), ("screen_x", 61), ("screen_y", 25), ("cam_backspin", 0), ("club_speed", 99));
+                Assert.NotEqual(0, (double)client.WaitFor("shotUpdateData")["BackSpin"]);
+                client.Send(new ShotCompleteMessage { CarryDistance = 180, TotalDistance = 195, BallLocation = Tracking.BallLocation.Fairway });
+                Wait.Until(() => CameraState("ion3", "shots_completed") == "2", "the second shot complete on the camera");
+                Assert.True(double.Parse(CameraState("ion3", "game_backspin"), System.Globalization.CultureInfo.InvariantCulture) > 0);
             }
         }
 

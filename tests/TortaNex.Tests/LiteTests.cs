@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -62,12 +63,20 @@ namespace TortaNex.Tests
             }
         }
 
-        [Fact]
-        public void The_csv_shooter_fires_a_reference_shot_and_records_the_clients_result()
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("de-DE")]
+        public void The_csv_shooter_fires_a_reference_shot_and_records_the_clients_result(string culture)
         {
             var (core, client) = StartLite();
+            // The machine's culture, for every thread of the program.
+            var machineCulture = CultureInfo.DefaultThreadCurrentCulture;
+            var uiCulture = core.OnUi(() => System.Threading.Thread.CurrentThread.CurrentCulture);
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(culture);
+            core.OnUi(() => System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo(culture));
             using (core)
             using (client)
+            try
             {
                 var folder = Path.Combine(Path.GetTempPath(), "tortanex-csv-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(folder);
@@ -87,6 +96,11 @@ namespace TortaNex.Tests
                 var results = File.ReadAllLines(Path.Combine(folder, "reference-torbenia-shot-results.csv"));
                 Assert.Equal("7 Iron,170,160,120,90,16.3,7000,100,1,150,-10,-0.0667,165,-5,-0.0303", results[1]);
                 Directory.Delete(folder, true);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = machineCulture;
+                core.OnUi(() => System.Threading.Thread.CurrentThread.CurrentCulture = uiCulture);
             }
         }
 

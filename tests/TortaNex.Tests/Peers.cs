@@ -145,9 +145,11 @@ namespace TortaNex.Tests
 
         public static string NewKey() => "test-key-" + Guid.NewGuid().ToString("N");
 
-        public void Send(object message)
+        public void Send(object message) => SendText(JsonConvert.SerializeObject(message));
+
+        public void SendText(string text)
         {
-            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
+            var bytes = Encoding.UTF8.GetBytes(text);
             _tcp.GetStream().Write(bytes, 0, bytes.Length);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -17,20 +18,37 @@ namespace TortaNex.Tests
         private static TortaNexSettings NewSettings() =>
             new TortaNexSettings(NullLogger<TortaNexSettings>.Instance, new TrackingConfiguration(NullLogger<TrackingConfiguration>.Instance), new FileHelper(NullLogger<FileHelper>.Instance));
 
-        [Fact]
-        public void A_saved_fov_offset_is_read_back_at_the_next_start()
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("de-DE")]
+        public void A_saved_fov_offset_is_read_back_at_the_next_start(string culture)
         {
-            Core.WriteSettings();
-            var saved = NewSettings();
-            saved.FovOffsetOverrideValue = 7;
-            saved.SaveToJson();
+            var machineCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                Core.WriteSettings();
+                var saved = NewSettings();
+                saved.FovOffsetOverrideValue = 7.5f;
+                saved.SaveToJson();
 
-            var read = NewSettings();
-            Assert.True(read.PopulateFromJson());
-            Assert.Equal(7f, read.FovOffsetOverrideValue);
-            Assert.Equal(7f, MathHelper.GetFudgeOffsetPercentage());
-            MathHelper.SetFudgeOffset(0);
-            File.Delete(FileHelper.JsonConfigPath);
+                var read = NewSettings();
+                Assert.True(read.PopulateFromJson());
+                Assert.Equal(7.5f, read.FovOffsetOverrideValue);
+                Assert.Equal(7.5f, MathHelper.GetFudgeOffsetPercentage());
+
+                // A game's ini keeps its ball size with a dot decimal.
+                var ini = Path.GetTempFileName();
+                File.WriteAllText(ini, "[game]\nball size=2.5\n");
+                Assert.Equal(2.5f, FileHelper.GetBallSizeFromGameIni(ini));
+                File.Delete(ini);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = machineCulture;
+                MathHelper.SetFudgeOffset(0);
+                File.Delete(FileHelper.JsonConfigPath);
+            }
         }
 
         [Fact]
@@ -52,12 +70,13 @@ namespace TortaNex.Tests
         [Fact]
         public void A_generated_shot_rises_with_the_full_speed_times_the_sine_of_its_launch_angle()
         {
+            // Gravity slows the rise on the way to the screen.
             var launchUp = 100 * 17.6 * Math.Sin(20 * Math.PI / 180);
             MathHelper.CalculateScreenPositionAndVelocityForShot(100, 0, 20, 120, 120, out _, out _, out _, out var velY, out var velZ);
-            Assert.Equal(launchUp, velY + 120 / velZ * MathHelper.GravityInInchesPerSecond, 2);
+            Assert.Equal(launchUp, velY - 120 / velZ * MathHelper.GravityInInchesPerSecond, 2);
 
             ClubData.CalculateScreenPositionAndVelocityForShot(100, 0, 20, 120, 120, out _, out _, out _, out velY, out velZ);
-            Assert.Equal(launchUp, velY - 120 / velZ * 386.09, 1);
+            Assert.Equal(launchUp, velY + 120 / velZ * 386.09, 1);
         }
 
         [Fact]

@@ -78,6 +78,23 @@ namespace TortaNex.Tests
         }
 
         [Fact]
+        public void A_message_that_arrives_in_two_parts_is_read_whole_and_the_client_stays()
+        {
+            var (core, client, cloud) = TrackingTests.StartWithClient("test");
+            using (cloud)
+            using (core)
+            using (client)
+            {
+                TrackingTests.WaitForInitialize(client);
+                client.SendText("{\"Type\":\"command\",\"Comm");
+                System.Threading.Thread.Sleep(300);
+                client.SendText("and\":\"boothdata\",\"Message\":\"\"}");
+                client.WaitFor(m => (string)m["Type"] == "response" && (string)m["Message"] == "ack" && (string)m["Command"] == "boothdata", "the boothdata ack");
+                Assert.False(client.Closed);
+            }
+        }
+
+        [Fact]
         public void An_unknown_message_type_gets_an_error_response()
         {
             var (core, client, cloud) = TrackingTests.StartWithClient("test");

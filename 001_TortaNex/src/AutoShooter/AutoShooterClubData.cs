@@ -33,8 +33,8 @@ namespace TortaNex.AutoShooter
         }
 
         /// <summary>
-        /// Returns true only when the file exists and was parsed; a parse failure throws rather
-        /// than falling back to the built-in bag.
+        /// Returns true only when the file exists, is not empty and was parsed; a parse failure
+        /// throws rather than falling back to the built-in bag.
         /// </summary>
         private bool PullJsonFileVals()
         {
@@ -42,7 +42,7 @@ namespace TortaNex.AutoShooter
 
             // Only an existing file sets UsingLocalDefaultsFile, so the flag stays false on a
             // first run.
-            if (File.Exists(_localJsonClubFilePath))
+            if (File.Exists(_localJsonClubFilePath) && new FileInfo(_localJsonClubFilePath).Length > 0)
             {
                 using (var file = new StreamReader(_localJsonClubFilePath))
                 {

@@ -1,6 +1,7 @@
 using TortaNex.Messaging.Models;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace TortaNex.AutoShooter
@@ -35,8 +36,8 @@ namespace TortaNex.AutoShooter
                 try
                 {
                     var lines = FileHelper.SplitStringOnNewLine(File.ReadAllText(filePath));
-                    // Starts at 1 to skip the header line; shot keys are the line indexes, so a
-                    // skipped short line leaves a gap in the keys.
+                    // Starts at 1 to skip the header line; shot keys count the shots from 1, so a
+                    // skipped short line leaves no gap in the keys.
                     for (int i = 1; i < lines.Length; i++)
                     {
                         Console.WriteLine($"Line {i + 1}: {lines[i]}");
@@ -66,11 +67,10 @@ namespace TortaNex.AutoShooter
 
                             shot.CompileShotMessage(_fsi);
 
-                            Shots.Add(i, shot);
+                            Shots.Add(Shots.Count + 1, shot);
                         }
                     }
-                    // Navigation uses positions 1..Count, so with a gap in the keys some shots
-                    // cannot be reached and an empty result from LoadShot shows nothing.
+                    // Navigation uses positions 1..Count, the keys of the shots.
                     if (Shots.Count > 0)
                     {
                         _currentShot = 1;
@@ -90,8 +90,8 @@ namespace TortaNex.AutoShooter
         }
 
         /// <summary>
-        /// A missing column, empty cell or unparseable value gives 0; parsing follows the current
-        /// culture.
+        /// A missing column, empty cell or unparseable value gives 0; values use a dot decimal on
+        /// any machine.
         /// </summary>
         private static float ParseVal(string[] vals, int index)
         {
@@ -102,7 +102,7 @@ namespace TortaNex.AutoShooter
                 {
                     if (vals[index].Length > 0)
                     {
-                        rv = Single.Parse(vals[index]);
+                        rv = Single.Parse(vals[index], CultureInfo.InvariantCulture);
                     }
                 }
                 return rv;
@@ -135,11 +135,19 @@ namespace TortaNex.AutoShooter
                 }
             }
 
-            if (File.Exists(targetPath))
+            try
             {
-                File.Delete(targetPath);
+                if (File.Exists(targetPath))
+                {
+                    File.Delete(targetPath);
+                }
+                File.WriteAllText(targetPath, fileContent);
             }
-            File.WriteAllText(targetPath, fileContent);
+            catch (IOException ex)
+            {
+                Console.WriteLine($"{ex.Message}\n{ex.StackTrace}");
+                _fl.NewCSVLogLine("ERROR: Failed to save to file. File might be open by another application.");
+            }
 
         }
 

@@ -1,5 +1,6 @@
 using TortaNex.Messaging.Models;
 using System;
+using System.Globalization;
 
 namespace TortaNex.AutoShooter
 {
@@ -41,23 +42,24 @@ namespace TortaNex.AutoShooter
         }
 
         /// <summary>
-        /// Field order must match the header written by CSVShooter.ExportFile; values use the
-        /// current culture's number format.
+        /// Field order must match the header written by CSVShooter.ExportFile; values use a dot
+        /// decimal on any machine.
         /// </summary>
         public string ExportCSV(bool fullValue, bool lastRow)
         {
+            var culture = CultureInfo.InvariantCulture;
             var returnVal = ClubName + "," +
-                Total_E6.ToString() + "," + Carry_E6.ToString() + "," +
-                BallSpeed.ToString() + "," + ClubSpeed.ToString() + "," +
-                LaunchAngle.ToString() + "," + BackSpin.ToString() + "," +
-                SideSpin.ToString() + "," + BallDirection.ToString();
+                Total_E6.ToString(culture) + "," + Carry_E6.ToString(culture) + "," +
+                BallSpeed.ToString(culture) + "," + ClubSpeed.ToString(culture) + "," +
+                LaunchAngle.ToString(culture) + "," + BackSpin.ToString(culture) + "," +
+                SideSpin.ToString(culture) + "," + BallDirection.ToString(culture);
 
             if (fullValue)
             {
                 returnVal += "," +
-                    Carry_TORBENIA.ToString() + "," + Carry_Diff.ToString() + "," +
-                    Carry_Diff_Perc.ToString() + "," + Total_TORBENIA.ToString() + "," +
-                    Total_Diff.ToString() + "," + Total_Diff_Perc.ToString();
+                    Carry_TORBENIA.ToString(culture) + "," + Carry_Diff.ToString(culture) + "," +
+                    Carry_Diff_Perc.ToString(culture) + "," + Total_TORBENIA.ToString(culture) + "," +
+                    Total_Diff.ToString(culture) + "," + Total_Diff_Perc.ToString(culture);
             }
 
             if (!lastRow)

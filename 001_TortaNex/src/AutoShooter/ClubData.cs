@@ -143,7 +143,7 @@ namespace TortaNex.AutoShooter
             double collisionTime = temp;
 
             // Y value at the point in Time of Screen Collision
-            double yAtCollisionTime = velocityY - (temp * gravity);
+            double yAtCollisionTime = velocityY + (temp * gravity);
 
             // Collision point X, Y on screen
             screenCollisionX = simWidthInches * 0.5 + velocityX * collisionTime;

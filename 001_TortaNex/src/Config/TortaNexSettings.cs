@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using TortaNex.Handlers;
 using TortaNex.Tracking.Shot;
@@ -214,7 +215,7 @@ namespace TortaNex.Config
             json = json + "\"DedicatedNetworkAssignment\": \"" + DedicatedNetworkAssignment + "\",\n";
             json = json + "\"DualIon\": " + DualIon.ToString().ToLower() + ",\n";
             json = json + "\"UseIon3PostShotScreen\": " + UseIon3PostShotScreen.ToString().ToLower() + ",\n";
-            json = json + "\"FovOffsetOverrideValue\": " + FovOffsetOverrideValue.ToString() + ",\n";
+            json = json + "\"FovOffsetOverrideValue\": " + FovOffsetOverrideValue.ToString(CultureInfo.InvariantCulture) + ",\n";
             json = json + "\"UpdateMessageFallbackDelay\": " + UpdateMessageFallbackDelay.ToString() + ",\n";
             json = json + "\"RequireIonArmedTracks\": " + RequireIonArmedTracks.ToString().ToLower() + ",\n";
             json = json + "\"RequireIonArmedLinescan\": " + RequireIonArmedLinescan.ToString().ToLower() + ",\n";

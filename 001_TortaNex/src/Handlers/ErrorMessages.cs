@@ -56,11 +56,12 @@ namespace TortaNex.Handlers
 
         /// <summary>
         /// Fills the dictionary using Add, which throws ArgumentException on a duplicate key. Each
-        /// code string must therefore appear once, and this must run only against a dictionary that
-        /// does not yet hold these codes.
+        /// code string must therefore appear once; the dictionary is emptied first, so a later
+        /// LoadFromJson can compile the list again.
         /// </summary>
         private void CompileMessages()
         {
+            _messages.Clear();
             #region Input Monitor
             // INITIALIZE
             _messages.Add("1.330", new ErrMessage("Code 1.330. Failed to initialize tracks/camera. Unable to access tracks/camera hardware.", "FSI - InitializeSystem()", true, "Unable to access tracking or camera hardware.", "1.330"));
@@ -182,7 +183,7 @@ namespace TortaNex.Handlers
             _messages.Add("8.103", new ErrMessage("Code 8.103. Unable to access components for DSP initialization.", "DSP2Handler - Initialize()", true, "Failed to access requried files for DSP2/DSP2.5.", "8.103"));
             _messages.Add("8.107", new ErrMessage("Code 8.107. Failed to initialize DSP. Details: ", "Dsp2Handler-Initialize()", true, "Failed to initialize DSP2/DSP2.5.", "8.107"));
             _messages.Add("8.132", new ErrMessage("Code 8.132. Failed to shutdown DSP. Details: ", "Dsp2Handler-Shutdown()", true, "Failed to shutdown/disconnect DSP2/DSP2.5.", "8.132"));
-            _messages.Add("8.173", new ErrMessage("Code 8.173. Attempted to start ball detection loop within DSP while detection is already running.", "Dsp2Handler-StartWaitForShot()", true, "Duplicate DSP detection loop caught.", "8.172"));
+            _messages.Add("8.173", new ErrMessage("Code 8.173. Attempted to start ball detection loop within DSP while detection is already running.", "Dsp2Handler-StartWaitForShot()", true, "Duplicate DSP detection loop caught.", "8.173"));
             _messages.Add("8.189", new ErrMessage("Code 8.189. Failed to start waiting for shot with DSP. Details: ", "Dsp2Handler-StartWaitingForShot()", true, "DSP2/DSP2.5 failed to begin shot detection.", "8.189"));
             _messages.Add("8.221", new ErrMessage("Code 8.221. Failed to stop waiting for shot for DSP. Details: ", "Dsp2Handler-StopWaitingForShot()", true, "DSP2/DSP2.5 failed to pause shot detection.", "8.221"));
 
@@ -198,7 +199,7 @@ namespace TortaNex.Handlers
             _messages.Add("8.432", new ErrMessage("Code 8.432. Failed to catch ball callback data from DSP.", "Dsp2Handler-OnBallCallBack()", true, "Failed to handle DSP2/DSP2.5 shot data.", "8.432"));
             _messages.Add("8.459", new ErrMessage("Code 8.459. Failed to catch bounceback data from DSP.", "Dsp2Handler-OnBounceBackCallback()", true, "Failed to catch bounceback shot data from DSP2/DSP2.5.", "8.459"));
 
-            _messages.Add("8.462", new ErrMessage("Code 8.462. Connection to DSP interrupted. Attempting to reconnect.", "SocketServer - AttemptReconnection()", true, "DSP connection interruption. Attempting to reconnect.", "4.462"));
+            _messages.Add("8.462", new ErrMessage("Code 8.462. Connection to DSP interrupted. Attempting to reconnect.", "SocketServer - AttemptReconnection()", true, "DSP connection interruption. Attempting to reconnect.", "8.462"));
             _messages.Add("8.474", new ErrMessage("Code 8.474. Unable to acces hardware for DSP to retrieve last DLL error.", "Dsp2Handler-GetLastDLLError()", true, "Unable to read last error from DSP hardware.", "8.474"));
             _messages.Add("8.479", new ErrMessage("Code 8.479. Failed to get last DLL error for DSP.", "Dsp2Handler-GetLastDLLError()", true, "Unable to read last error from DSP hardware.", "8.479"));
             _messages.Add("8.548", new ErrMessage("Code 8.548. Tracking system is not initialized or system is already waiting for a shot.", "Dsp2Handler - OnBallDataAvailable()", true, "Failed to start tracking DSP.", "8.548"));
@@ -213,7 +214,7 @@ namespace TortaNex.Handlers
             _messages.Add("8.667", new ErrMessage("Code 8.667. Linescan initialization error. Details: ", "LinescanHandler - Initialize()", true, "Failed to initialize Linescan cameras.", "8.667"));
             _messages.Add("8.668", new ErrMessage("Code 8.668. Linescan shutdown error. Details: ", "LinescanHandler - Shutdown()", true, "Failed to shutdown Linescan cameras.", "8.668"));
 
-            _messages.Add("8.759", new ErrMessage("Code 8.756. Linescan error. Details: ", "PLACEHOLDER", true, "Linescan error.", "8.756"));
+            _messages.Add("8.756", new ErrMessage("Code 8.756. Linescan error. Details: ", "PLACEHOLDER", true, "Linescan error.", "8.756"));
             #endregion LinescanHandler
 
             #region Ion2Handler
@@ -290,7 +291,7 @@ namespace TortaNex.Handlers
             _messages.Add("10.519", new ErrMessage("Code 10.519. Failed to retrieve last error code from Ion2.5/3.", "Ion3DLL - GetLastErrorCode()", true, "Failed to retrieve Ion error code.", "10.519"));
             _messages.Add("10.533", new ErrMessage("Code 10.533. Failed to trigger Ion2.5/3 camera to save last shot data to disk.", "Ion3DLL - SaveCameraFrameBufferToDisk()", true, "Failed to save Ion shot data to disk.", "10.533"));
             _messages.Add("10.547", new ErrMessage("Code 10.547. Failed to detect results status from Ion2.5/3.", "Ion3DLL - IsResultReady()", true, "Failed to detect result status from Ion2.5/3.", "10.547"));
-            _messages.Add("10.560", new ErrMessage("Code 10.560. Failed to save Ion2.5/3 camera data.", "Ion3DLL - SaveClearUIEIF()", true, "Failed to save Ion camera data.", "10.561"));
+            _messages.Add("10.560", new ErrMessage("Code 10.560. Failed to save Ion2.5/3 camera data.", "Ion3DLL - SaveClearUIEIF()", true, "Failed to save Ion camera data.", "10.560"));
             _messages.Add("10.575", new ErrMessage("Code 10.575. Failed to get ball detection status from Ion2.5/3.", "Ion3DLL - GetBallFindStatus()", true, "Failed to get ball detection status from Ion camera.", "10.575"));
             #endregion ThreeDLL
 

@@ -193,10 +193,10 @@ namespace TortaNex.Handlers
 
             _logger.LogDebug("Starting to watch for managed games from " + callingSource);
 
+            // Set before the task starts, so a second start request is halted above.
+            _isWatching = true;
             _gameWatchTask = Task.Run(() =>
             {
-                _isWatching = true;
-
                 try
                 {
                     Fsi.SetServerStartupStatus(ServerStartupTarget.ManagedGamesServer, true);
@@ -236,7 +236,7 @@ namespace TortaNex.Handlers
 
                     _logger.LogDebug("Done watching for Managed Games");
                 }
-                catch (NullReferenceException ex)
+                catch (Exception ex)
                 {
                     _logger.LogError("A(n) {ExceptionType} was caught while watching for managed games. Details: {@Exception}", ex.GetType(), ex);
                     Fsi.SetServerStartupStatus(ServerStartupTarget.ManagedGamesServer, false);

@@ -68,7 +68,12 @@ namespace TortaNex.Handlers
                     {
                         var fromEncrypt = new byte[encryptedData.Length];
 
-                        var read = csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
+                        // The stream may return the plaintext in several reads.
+                        int read = 0, chunk;
+                        while ((chunk = csDecrypt.Read(fromEncrypt, read, fromEncrypt.Length - read)) > 0)
+                        {
+                            read += chunk;
+                        }
                         return Encoding.UTF8.GetString(fromEncrypt, 0, read);
                     }
                 }

@@ -24,8 +24,9 @@ namespace TortaNex.Logger
         {
             _mediator = mediator;
             _formatProvider = formatProvider;
-            // A null template makes the formatter fall back to its own default layout.
-            _textFormatter = new MessageTemplateTextFormatter(outputTemplate, _formatProvider);
+            // The formatter takes no null template, so a null one falls back to Serilog's usual
+            // default layout.
+            _textFormatter = new MessageTemplateTextFormatter(outputTemplate ?? "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}", _formatProvider);
         }
 
         public void Emit(LogEvent logEvent)

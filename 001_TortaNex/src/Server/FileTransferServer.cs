@@ -80,6 +80,8 @@ public class FileTransferServer : IFileTransferServer
 
         _cts.Cancel();
         ServerIsRunning = false;
+        // A later StartServer starts a new listener.
+        _serverTask = null;
     }
 
     /// <inheritdoc/>
@@ -120,7 +122,7 @@ public class FileTransferServer : IFileTransferServer
                 try
                 {
                     // Waits until a client connects
-                    TcpClient client = await _serverSocket.AcceptTcpClientAsync();
+                    using TcpClient client = await _serverSocket.AcceptTcpClientAsync();
                     _server.FMLog("A new client has connected to file transfer server", true);
                     TransmitFile(client);
                 }
@@ -139,6 +141,7 @@ public class FileTransferServer : IFileTransferServer
                              ex.GetType(),
                              ex);
             _server.Fsi.SetServerStartupStatus(ServerStartupTarget.FileServer, false);
+            ServerIsRunning = false;
         }
     }
 
@@ -151,10 +154,12 @@ public class FileTransferServer : IFileTransferServer
             waitCounter++;
         }
 
-        if (_pendingFile != null && _pendingFileBuffer != null)
+        // One read of the file, so a file assigned meanwhile is not mixed with this one.
+        var pendingFile = _pendingFile;
+        if (pendingFile != null && _pendingFileBuffer != null)
         {
             using NetworkStream serverStream = cl.GetStream();
-            serverStream.Write(_pendingFile, 0, _pendingFileBuffer.Length);
+            serverStream.Write(pendingFile, 0, pendingFile.Length);
             serverStream.Close();
         }
     }

@@ -539,6 +539,8 @@ namespace TortaNex.Server
       int maxRetryCount = 5;
       int retryCount = 0;
       string data = string.Empty;
+      // The start of a message whose rest has not been read yet.
+      string pendingData = string.Empty;
 
       try
       {
@@ -576,6 +578,12 @@ namespace TortaNex.Server
                   // Convert and append the read data
                   receivedMessage.Append(Encoding.UTF8.GetString(receiveBuffer, 0, bytesRead));
                 } while (stream.DataAvailable);
+
+                // A read of nothing means the client closed the connection.
+                if (bytesRead == 0)
+                {
+                  break;
+                }
 
                 data = receivedMessage.ToString();
               }
@@ -648,6 +656,9 @@ namespace TortaNex.Server
                 _logger.LogTrace("The decrypted message received from the client with Id of {ClientId} is {DecryptedMessage}", id, data);
               }
 
+              // A message split across reads is parsed once its rest has arrived.
+              data = pendingData + data;
+              pendingData = string.Empty;
               var reader = new JsonTextReader(new StringReader(data))
               {
                 SupportMultipleContent = true
@@ -655,12 +666,21 @@ namespace TortaNex.Server
 
               var parsedMessages = new List<(BaseMessage, string)>();
 
-              while (await reader.ReadAsync(cancellationToken))
+              try
               {
-                var jToken = JToken.Load(reader);
-                var baseMessage = jToken.ToObject<BaseMessage>();
+                while (await reader.ReadAsync(cancellationToken))
+                {
+                  var jToken = JToken.Load(reader);
+                  var baseMessage = jToken.ToObject<BaseMessage>();
 
-                parsedMessages.Add((baseMessage, jToken.ToString(Formatting.None)));
+                  parsedMessages.Add((baseMessage, jToken.ToString(Formatting.None)));
+                }
+              }
+              catch (JsonReaderException ex) when (ex.LineNumber == data.Split('\n').Length && ex.LinePosition == data.Split('\n').Last().Length)
+              {
+                // The text ends inside a message: keep it for the next read.
+                pendingData = data;
+                continue;
               }
 
               foreach (var (baseMessage, rawMessage) in parsedMessages)

@@ -41,6 +41,7 @@ namespace TortaNex.Server
         public void Dispose()
         {
             Stop();
+            _syslogPipeline?.Dispose();
         }
 
         public void Start()
@@ -58,7 +59,8 @@ namespace TortaNex.Server
 
         public void Stop()
         {
-            // Dispose only stops the pipeline; Start disposes it on the next restart.
+            // Stop keeps the pipeline; Start disposes it on the next restart, and Dispose at the
+            // end.
             _syslogPipeline?.Stop();
         }
 

@@ -20,11 +20,12 @@ namespace TortaNex.Messaging.Models
         public bool SentMessage { get; set; }
 
         /// <summary>
-        /// No parameterless constructor, so deserializers must be able to bind to this one.
+        /// No parameterless constructor, so deserializers must be able to bind to this one; its
+        /// parameter names match TypeInt and Timestamp.
         /// </summary>
-        public LogMessage(int type, long timestamp)
+        public LogMessage(int typeInt, long timestamp)
         {
-            TypeInt = type;
+            TypeInt = typeInt;
             Timestamp = timestamp;
         }
     }

@@ -410,7 +410,8 @@ namespace TortaNex.Tracking.Shot
                 // The retry runs on a background task so that a native callback or caller thread
                 // is never blocked by the 1 s pause. A failed Initialize calls this method again,
                 // which increments the counter, so the chain ends either on success or on the
-                // forced full reconnection.
+                // forced full reconnection. An Initialize that threw has already called it, so the
+                // chain is not doubled.
                 Task.Run(() =>
                 {
                     //Stop waiting for shots and shutdown if the dsp is still waiting for shots
@@ -419,13 +420,14 @@ namespace TortaNex.Tracking.Shot
                     // again.
                     Task.Delay(1000).Wait();
 
+                    var attempt = _currentConnectionAttempt;
                     //Attempt to restart waiting for shots
                     if (Initialize(_fsi))
                     {
                         _logger.LogDebug("AttemptReconnection shutting down and initializing the dsp handler succeeded. Resetting connection attempts");
                         _currentConnectionAttempt = 0;
                     }
-                    else
+                    else if (attempt == _currentConnectionAttempt)
                     {
                         _logger.LogWarning("AttemptReconnection attempt to initialize after shutting down failed. Attempting reconnection again");
                         // The original waitingForShot value is passed along unchanged. This method
@@ -620,7 +622,7 @@ namespace TortaNex.Tracking.Shot
                             BallSpeed = _lastBallSpeed
                         };
 
-                        _shotMessage.SpinRate = _ion.GetSpinData(_shotMessage.LaunchAngle, _shotMessage.BallSpeed);
+                        _shotMessage.SpinRate = _ion?.GetSpinData(_shotMessage.LaunchAngle, _shotMessage.BallSpeed) ?? 0f;
 
                         //Pass the data back to the callback
                         OnShotDataReceived(new ReceivedShotDataEventArgs(_shotMessage, false, false, "dsp2 - OnShotDataReceived()"));
@@ -638,8 +640,10 @@ namespace TortaNex.Tracking.Shot
                 {
                     _logger.LogDebug("OnBallDataAvailable ball data received, but a game client isn't currently connected and/or the ion handler isn't allowing shots");
 
-                    // A rejected trigger re-arms tracking after 100 ms on a background task. A
-                    // failed re-arm is logged.
+                    // A rejected trigger re-arms tracking after 100 ms on a background task. The
+                    // trigger has ended this wait, as for an accepted one. A failed re-arm is
+                    // logged.
+                    IsWaitingForShot = false;
                     Task.Run(() =>
                     {
                         Task.Delay(100).Wait();
@@ -715,11 +719,11 @@ namespace TortaNex.Tracking.Shot
                 {
                     // Updates are sent only when the last TriggerIonCamera call found no usable
                     // camera. Otherwise the first bounce-back only sets the flag, and later
-                    // bounce-backs send updates until the next camera trigger clears it.
-                    if (UseBouncebackData)
+                    // bounce-backs send updates until the next camera trigger clears it. A
+                    // bounce-back before any ball shot finds no message and sends nothing.
+                    if (UseBouncebackData && _shotMessage != null)
                     {
-                        // This reuses and changes the message built for the last ball shot. A
-                        // bounce-back before any ball shot finds no message.
+                        // This reuses and changes the message built for the last ball shot.
                         _shotMessage.Type = "shotUpdateData";
                         _shotMessage.SystemObject = "dsp2-bounce-back-data";
                         _shotMessage.TrackingUsed = "dsp2-bounce-back-data";

@@ -84,7 +84,9 @@ namespace TortaNex.Tracking.Shot
                 }
                 else
                 {
-                    // An exception here leaves IsInitialized unchanged, and ret stays false.
+                    // A shutdown requested from here on is deferred until the cameras are up. An
+                    // exception here leaves IsInitialized unchanged, and ret stays false.
+                    _isInitializing = true;
                     IsInitialized = LinescanWrapper.InitializeCameras(LinescanWrapper.TRACK_MODES.TM_NORMAL, sport);
 
                     if (!IsInitialized)
@@ -195,8 +197,8 @@ namespace TortaNex.Tracking.Shot
                     if (IsInSimulationMode)
                     {
                         // In simulation mode, one queued message is replayed instead of polling.
-                        // This path does not set IsWaitingForShot and does not check _ion for
-                        // null.
+                        // This path does not set IsWaitingForShot, and it hands off to the camera
+                        // only when one is set.
                         Task.Run(() =>
                         {
                             ShotMessage msg = _fsi.PullNextMessageInShotQueue();
@@ -204,7 +206,7 @@ namespace TortaNex.Tracking.Shot
                             this.OnShotDataReceived(new ReceivedShotDataEventArgs(msg, false, false, "linescan - SimModeTrigger"));
 
                             // Trigger the handoff to Ion at this point
-                            _ion.ShotDetected(msg.BallDirection, msg.LaunchAngle, msg.BallSpeed);
+                            _ion?.ShotDetected(msg.BallDirection, msg.LaunchAngle, msg.BallSpeed);
                         });
 
                         // Returns at once. The replay runs in the background.

@@ -448,9 +448,9 @@ namespace TortaNex.Tracking.Shot
                             BallSpeed = _lastBallSpeed
                         };
 
-                        // Throws when no camera handler has been set; the catch below logs it and
-                        // no shot message is sent.
-                        _sm.SpinRate = _ion.GetSpinData(_sm.LaunchAngle, _sm.BallSpeed);
+                        // With no camera handler set there is no spin, and TriggerIonCamera below
+                        // switches to the bounce-back.
+                        _sm.SpinRate = _ion?.GetSpinData(_sm.LaunchAngle, _sm.BallSpeed) ?? 0f;
                         OnShotDataReceived(new ReceivedShotDataEventArgs(_sm, false, false, "dsp2 - OnShotDataReceived()"));
 
                         TriggerIonCamera(_lastBallDirection, _lastLaunchAngle, _lastBallSpeed);
@@ -465,7 +465,9 @@ namespace TortaNex.Tracking.Shot
                     _logger.LogDebug("Ball data was received, but a game client isn't currently connected and/or the ion handler isn't allowing shots");
 
                     // A rejected shot re-arms the sensor after 100 ms, off the native callback
-                    // thread, so the next swing is still seen.
+                    // thread, so the next swing is still seen. The reading has ended this wait,
+                    // as for an accepted shot.
+                    IsWaitingForShot = false;
                     Task.Run(() =>
                     {
                         Task.Delay(100).Wait();

@@ -32,6 +32,7 @@ public class Ion2Handler : ISwingHandler, IDisposable
     private CameraSpinCallback? _spinCallbackDelegate;
     private IONPuttingCallback? _ionPuttingCallbackDelegate;
     private ShotMessage? _shotMessage;
+    private Task? _ballStatusTask;
 
     /// <summary>
     /// Gets a value indicating whether the camera is allowed to send shot data through.
@@ -111,10 +112,11 @@ public class Ion2Handler : ISwingHandler, IDisposable
         var success = false;
         try
         {
-            if (!useForEmptyData)
+            if (!useForEmptyData && !IsInitialized)
             {
                 // The delegates are assigned here, before the native Initialize converts
-                // _spinCallbackDelegate into a function pointer.
+                // _spinCallbackDelegate into a function pointer. A camera that is already
+                // initialized keeps the delegates the native side holds.
                 IsInitialized = false;
                 _spinCallbackDelegate = OnSpinCallback;
                 _ionPuttingCallbackDelegate = OnIonPuttingCallback;
@@ -131,7 +133,8 @@ public class Ion2Handler : ISwingHandler, IDisposable
                 var result = Ion2Wrapper.Initialize(
                     new InitializeParams()
                     {
-                        m_spinCallback = Marshal.GetFunctionPointerForDelegate(_spinCallbackDelegate)
+                        // With empty data no spin callback is set up.
+                        m_spinCallback = _spinCallbackDelegate == null ? IntPtr.Zero : Marshal.GetFunctionPointerForDelegate(_spinCallbackDelegate)
                     });
                 if (result != 0)
                 {
@@ -181,9 +184,10 @@ public class Ion2Handler : ISwingHandler, IDisposable
         {
             if (IsInitialized)
             {
-                // Clearing the flag ends the polling loop at its next check, before the native
-                // Destroy call.
+                // Clearing the flag ends the polling loop at its next check; the loop is waited
+                // for, so no poll calls into the camera during the native Destroy call.
                 _watchForBallStatus = false;
+                _ballStatusTask?.Wait();
                 IsWaitingForShot = false;
                 int result = Destroy();
                 if (result != 0)
@@ -421,6 +425,9 @@ public class Ion2Handler : ISwingHandler, IDisposable
     public void Dispose()
     {
         _logger.LogTrace($"{nameof(Dispose)} called");
+        // Shutdown runs first so that polling ends and the native side stops calling back before
+        // the delegate fields are released.
+        Shutdown();
         _spinCallbackDelegate = null;
         _ionPuttingCallbackDelegate = null;
     }
@@ -436,7 +443,7 @@ public class Ion2Handler : ISwingHandler, IDisposable
         {
             // Polling runs on a thread-pool thread, so BallStatusChanged handlers run there too.
             // The loop polls with no delay between calls to IsBallReady.
-            Task.Run(() =>
+            _ballStatusTask = Task.Run(() =>
             {
                 while (_watchForBallStatus)
                 {
@@ -486,10 +493,8 @@ public class Ion2Handler : ISwingHandler, IDisposable
                     }
                     catch (Exception ex)
                     {
+                        // A failed poll is logged, and polling goes on.
                         _logger.LogError("A(n) {ExceptionType} was caught while watching for a ball status change. Details: {@Exception}", ex.GetType(), ex);
-                        // This rethrows outside the inner try, so any failure in one poll ends the
-                        // loop and stops status reporting.
-                        ThrowEx(ex.Message);
                     }
                 }
             });

@@ -354,8 +354,10 @@ namespace TortaNex.Tracking.Swing
 
                             // Marks the shot as estimated. ShotCompleted then sends these spin
                             // values back to the controller, and SaveLastShot skips saving the
-                            // camera frame buffer.
+                            // camera frame buffer. With no result for this shot, this clears
+                            // ShotCompleteFired, as OnResultReady does.
                             _dummyDataUsed = true;
+                            ShotCompleteFired = false;
                             // ShotCompleted reuses this result. It recomputes it only when
                             // BackSpinRPM is zero.
                             _lastDummyDataUsed = clubAnalysisResult;
@@ -380,7 +382,8 @@ namespace TortaNex.Tracking.Swing
             string lastEif = Path.Combine(Directory.GetCurrentDirectory(), "fakeeiffilethatdoesnotexist.eif");
 
             // Only the first ShotCompleted per result sends distances and saves the recording.
-            // OnResultReady clears ShotCompleteFired for the next shot.
+            // OnResultReady, or the estimate in ShotDetected, clears ShotCompleteFired for the
+            // next shot.
             if (!ShotCompleteFired)
             {
                 ShotCompleteFired = true;
@@ -860,6 +863,7 @@ namespace TortaNex.Tracking.Swing
                         shot.SystemObject = _ionCamName.ToLower() + "-dummy-data";
 
                         _dummyDataUsed = true;
+                        _lastDummyDataUsed = backupResult;
                     }
 
                     // The club type is always taken from the incoming result, even when spin and
@@ -883,6 +887,7 @@ namespace TortaNex.Tracking.Swing
 
                         backupResult = CalculateDummyData();
                         _dummyDataUsed = true;
+                        _lastDummyDataUsed = backupResult;
 
                         shot.SystemObject = "ion3/2.5-dummy-data-catch";
                         shot.BackSpin = (float)backupResult.BackSpinRPM;
@@ -1028,11 +1033,11 @@ namespace TortaNex.Tracking.Swing
                         }
 
                         _logger.LogDebug("The ion3 handler has stopped watching for ball status changes");
-                        // Cleared when the loop exits, so a later StartLookingForShot can start a
-                        // new loop. A loop that is still exiting may cause a new start request to
-                        // be skipped.
+                        // Cleared when the loop exits, also when a controller read throws, so a
+                        // later StartLookingForShot can start a new loop. A loop that is still
+                        // exiting may cause a new start request to be skipped.
                         _watchingForBallStatusChanges = false;
-                    });
+                    }).ContinueWith(t => _watchingForBallStatusChanges = false, TaskContinuationOptions.OnlyOnFaulted);
                 }
                 else
                 {
