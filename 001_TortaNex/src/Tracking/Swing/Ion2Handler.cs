@@ -117,7 +117,6 @@ public class Ion2Handler : ISwingHandler, IDisposable
                 // The delegates are assigned here, before the native Initialize converts
                 // _spinCallbackDelegate into a function pointer. A camera that is already
                 // initialized keeps the delegates the native side holds.
-                IsInitialized = false;
                 _spinCallbackDelegate = OnSpinCallback;
                 _ionPuttingCallbackDelegate = OnIonPuttingCallback;
             }
