@@ -17,11 +17,11 @@ namespace TortaNex.Tracking
 
         public string Source { get; }
 
-        public ReceivedShotDataEventArgs(ShotMessage shotMessage, bool isValidShot, bool fromIon, string source)
+        public ReceivedShotDataEventArgs(ShotMessage shotMessage, bool updateMessage, bool goodCamData, string source)
         {
             ShotMessage = shotMessage;
-            UpdateMessage = isValidShot;
-            GoodCamData = fromIon;
+            UpdateMessage = updateMessage;
+            GoodCamData = goodCamData;
             Source = source;
         }
     }

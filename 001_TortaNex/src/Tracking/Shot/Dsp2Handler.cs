@@ -113,10 +113,8 @@ namespace TortaNex.Tracking.Shot
                 //Register delegates, if they haven't already been registered
                 RegisterDspTrackingDelegates();
 
-                int result = 99; //Default error code
-
                 //Attempt connection with the DSP
-                result = Dsp2Wrapper.torbenia_init();
+                int result = Dsp2Wrapper.torbenia_init();
 
                 // The DLL reports success only as 1. Any other value is logged together with the
                 // DLL's own last-error text.
@@ -452,7 +450,7 @@ namespace TortaNex.Tracking.Shot
 
             try
             {
-                long systemTimestamp = MathHelper.DateTimeToUnixTimestamp(System.DateTime.Now);
+                long systemTimestamp = MathHelper.DateTimeToUnixTimestamp(DateTime.Now);
                 _logger.LogDebug($"DSP trigger received at timestamp: {systemTimestamp}");
 
                 _fsi.DSPTriggerStartTimestamp = systemTimestamp;
@@ -508,11 +506,11 @@ namespace TortaNex.Tracking.Shot
                     // callback, here sized for TORBENIA_BB_INFO.
                     IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(t));
                     Dsp2Wrapper.torbenia_get_bounce_back_info(ptr);
-                    Dsp2Wrapper.TORBENIA_BB_INFO bnaBackInfo = (Dsp2Wrapper.TORBENIA_BB_INFO)Marshal.PtrToStructure(ptr, t);
+                    Dsp2Wrapper.TORBENIA_BB_INFO bbInfo = (Dsp2Wrapper.TORBENIA_BB_INFO)Marshal.PtrToStructure(ptr, t);
                     Marshal.FreeHGlobal(ptr);
 
                     //Parse and pass the data back to the callback
-                    Dsp2BounceBackData bbData = new Dsp2BounceBackData(bnaBackInfo);
+                    Dsp2BounceBackData bbData = new Dsp2BounceBackData(bbInfo);
                     OnBounceBackDataAvailable(bbData);
                 }
 
@@ -728,7 +726,7 @@ namespace TortaNex.Tracking.Shot
                         _shotMessage.SystemObject = "dsp2-bounce-back-data";
                         _shotMessage.TrackingUsed = "dsp2-bounce-back-data";
 
-                        float hookSlick = bbData.HookSlick;
+                        float hookSlice = bbData.HookSlice;
                         double reboundX = bbData.ReboundX;
                         double reboundY = bbData.ReboundY;
                         double timeScreenToRebound = bbData.TimeFromScreenToRebound;
@@ -801,8 +799,7 @@ namespace TortaNex.Tracking.Shot
     }
 
     /// <summary>
-    /// Wraps one copy of the native bounce-back record as IBounceBackData. It exposes hookslice as
-    /// HookSlick.
+    /// Wraps one copy of the native bounce-back record as IBounceBackData.
     /// </summary>
     internal sealed class Dsp2BounceBackData : IBounceBackData
     {
@@ -810,7 +807,7 @@ namespace TortaNex.Tracking.Shot
 
         #region Properties
 
-        public int HookSlick => _hwBBInfo.hookslice;
+        public int HookSlice => _hwBBInfo.hookslice;
         public double ReboundX => _hwBBInfo.rebound_x;
         public double ReboundY => _hwBBInfo.rebound_y;
         public double TimeFromScreenToRebound => _hwBBInfo.time_from_screen_to_rebound;

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace TortaNex.Tracking.Shot
 {
     /// <summary>
-    /// Wrapper for the ValnoLor dll - Default pack size for ValnoLor = 8
+    /// Wrapper for the track master dll - Default pack size for the track master = 8
     /// </summary>
     public class Dsp2Wrapper
     {

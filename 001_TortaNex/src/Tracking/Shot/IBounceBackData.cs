@@ -5,7 +5,7 @@ namespace TortaNex.Tracking.Shot
     /// </summary>
     public interface IBounceBackData
     {
-        int HookSlick { get; }
+        int HookSlice { get; }
 
         double ReboundX { get; }
         

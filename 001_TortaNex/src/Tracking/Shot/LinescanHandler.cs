@@ -228,7 +228,7 @@ namespace TortaNex.Tracking.Shot
                                 while (IsWaitingForShot)
                                 {
                                     // Notify the system to stop waiting if the linescan system is no longer initialized
-                                    if (ThrowIfNoInit("StartWaitingForShot()"))
+                                    if (LogIfNotInitialized("StartWaitingForShot()"))
                                     {
                                         // Asks the system to stop waiting, but the loop itself
                                         // exits only once the flag is cleared.
@@ -292,9 +292,9 @@ namespace TortaNex.Tracking.Shot
         }
 
         /// <summary>
-        /// Logs and returns true when not initialized. It never throws, and the argument is unused.
+        /// Logs and returns true when not initialized. The argument is unused.
         /// </summary>
-        private bool ThrowIfNoInit(string callingSource)
+        private bool LogIfNotInitialized(string callingSource)
         {
             if (!this.IsInitialized)
             {
@@ -317,7 +317,7 @@ namespace TortaNex.Tracking.Shot
                 bool trigger = false;
                 // When not initialized, trigger stays false, so the shot is dropped and a restart
                 // is scheduled.
-                if (!ThrowIfNoInit("GetLastEventData()"))
+                if (!LogIfNotInitialized("GetLastEventData()"))
                 {
                     // Does the current settings dictate that the ion camera needs to have armed the shot?
                     if (_fsi.TortaNexSettings.RequireIonArmedLinescan && _fsi.IsGolfGameConnected)

@@ -12,7 +12,7 @@ namespace TortaNex.Tracking.Shot
         /// Passes through the native hook or slice flag as an int, with no mapping to a named
         /// value.
         /// </summary>
-        public int HookSlick => _hwBBInfo.hookslice;
+        public int HookSlice => _hwBBInfo.hookslice;
 
         public double ReboundX => _hwBBInfo.rebound_x;
 

@@ -79,10 +79,8 @@ namespace TortaNex.Tracking.Shot
             var retVal = false;
             try
             {
-                // The starting value of 99 is overwritten at once. Only a return of 1 from
-                // torbenia_init counts as success.
-                var result = 99;
-                result = torbenia_init();
+                // Only a return of 1 from torbenia_init counts as success.
+                var result = torbenia_init();
 
                 if (result != 1)
                 {
@@ -161,9 +159,9 @@ namespace TortaNex.Tracking.Shot
                         _allowBallCallback = true;
                         _allowBouncebackCallback = true;
 
-                        var fs = Marshal.GetFunctionPointerForDelegate(_lfbBallCallbackDelegate);
-                        var fs2 = Marshal.GetFunctionPointerForDelegate(_lfbBounceBackCallbackDelegate);
-                        result = torbenia_look_for_ball_wcb(fs, fs2);
+                        var ballCallback = Marshal.GetFunctionPointerForDelegate(_lfbBallCallbackDelegate);
+                        var bounceBackCallback = Marshal.GetFunctionPointerForDelegate(_lfbBounceBackCallbackDelegate);
+                        result = torbenia_look_for_ball_wcb(ballCallback, bounceBackCallback);
 
                         if (result != 1)
                         {

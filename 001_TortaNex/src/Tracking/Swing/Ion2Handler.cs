@@ -588,7 +588,7 @@ public class Ion2Handler : ISwingHandler, IDisposable
             _shotMessage.ClubAngleFace = camData.ClubFaceAngle;
             _shotMessage.ClubAnglePath = camData.ClubPathAngle;
             _shotMessage.ClubHeadSpeed = camData.ClubHeadSpeed;
-            OnShotUpdateDataReceived(new ReceivedShotDataEventArgs(_shotMessage, isValidShot: true, fromIon: true, "ion2 - OnSpinCallBack()"));
+            OnShotUpdateDataReceived(new ReceivedShotDataEventArgs(_shotMessage, updateMessage: true, goodCamData: true, "ion2 - OnSpinCallBack()"));
             // After each shot, shots stay blocked until the polling task sees exactly one ball
             // again.
             AllowShots = false; // Need (someone / motion sensor) to reset camera so it can fire again
@@ -634,10 +634,10 @@ public class Ion2Handler : ISwingHandler, IDisposable
                 // The same message object is sent in both events and changed between them, so a
                 // handler that keeps the first event's message will see the second event's Type
                 // and SystemObject.
-                OnShotUpdateDataReceived(new ReceivedShotDataEventArgs(messageData, isValidShot: false, fromIon: false, "ion2 - Putting #1"));
+                OnShotUpdateDataReceived(new ReceivedShotDataEventArgs(messageData, updateMessage: false, goodCamData: false, "ion2 - Putting #1"));
                 messageData.Type = "shotUpdateData";
                 messageData.SystemObject = "ion2-ion-putting-2";
-                OnShotUpdateDataReceived(new ReceivedShotDataEventArgs(messageData, isValidShot: true, fromIon: false, "ion2 - Putting #2"));
+                OnShotUpdateDataReceived(new ReceivedShotDataEventArgs(messageData, updateMessage: true, goodCamData: false, "ion2 - Putting #2"));
                 return 1;
             }
             else

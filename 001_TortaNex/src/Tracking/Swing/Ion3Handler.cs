@@ -247,12 +247,12 @@ namespace TortaNex.Tracking.Swing
             IsWaitingForShot = true;
             SetInGameStatus(true);
             _ion3.StartLookingForBall();
-            System.Threading.Tasks.Task.Delay(1000).Wait();
+            Task.Delay(1000).Wait();
             _ion3.InjectRandomNewBall();
             _ion3.ToggleBallInjection();
-            System.Threading.Tasks.Task.Delay(1250).Wait();
+            Task.Delay(1250).Wait();
             _ion3.ToggleBallInjection();
-            System.Threading.Tasks.Task.Delay(250).Wait();
+            Task.Delay(250).Wait();
             _logger.LogDebug(_ionCamName + " running sim-mode \"watch for ball\"");
         }
 
@@ -334,7 +334,7 @@ namespace TortaNex.Tracking.Swing
                         // milliseconds (200 by default). If OnResultReady sets _resultsFired
                         // within that window, no estimate is sent. A result arriving later still
                         // fires its own update, so both messages can reach the simulator.
-                        System.Threading.Tasks.Task.Delay(UpdateMessageFallbackDelay).Wait();
+                        Task.Delay(UpdateMessageFallbackDelay).Wait();
 
                         if (!_resultsFired)
                         {
@@ -740,13 +740,13 @@ namespace TortaNex.Tracking.Swing
 
             if (File.Exists(fullPath))
             {
-                string _directoryName = Path.GetDirectoryName(fullPath);
-                string _fileName = Path.GetFileName(fullPath);
-                long _fileSize = new FileInfo(fullPath).Length;
+                string directoryName = Path.GetDirectoryName(fullPath);
+                string fileName = Path.GetFileName(fullPath);
+                long fileSize = new FileInfo(fullPath).Length;
 
                 _logger.LogDebug("Sending last shot file from " + _ionCamName + ". Path: " + fullPath);
 
-                _fsi.SendFile(_directoryName, _fileName, _fileSize, FileTransferType.SwingViewer);
+                _fsi.SendFile(directoryName, fileName, fileSize, FileTransferType.SwingViewer);
             }
             else
             {

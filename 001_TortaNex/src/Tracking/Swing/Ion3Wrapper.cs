@@ -431,17 +431,17 @@ namespace TortaNex.Tracking.Swing
 
             // Zero here means either no cameras or a failed call; the two cases are not told
             // apart.
-            int success = 0;
+            int numberOfCameras = 0;
             try
             {
-                success = (int)_ion3CamControllerType.GetMethod("GetNumberOfCameras").Invoke(_ion3CamController, Array.Empty<object>());
+                numberOfCameras = (int)_ion3CamControllerType.GetMethod("GetNumberOfCameras").Invoke(_ion3CamController, Array.Empty<object>());
             }
             catch (Exception ex)
             {
                 _logger.LogError("A(n) {ExceptionType} was while calling 'GetNumberOfCameras' on the ion3 controller. Details: {@Exception}", ex.GetType(), ex);
             }
 
-            return success;
+            return numberOfCameras;
         }
 
         public ClubAnalysisResult GetLastResult()
