@@ -17,11 +17,11 @@ namespace TortaNex
         private static readonly string TorbeniaSimSettings = @"torbenia_sim_settings.ini";
         private static readonly string LocalTorbeniaConfig = @"local_torbenia_config.ini";
 
-        private static IniFile? PullFile(string path, string extra)
+        private static IniFile? PullFile(string fileName, string subfolder)
         {
             try
             {
-                var iniPath = FindTheIniFile(path, extra);
+                var iniPath = FindTheIniFile(fileName, subfolder);
                 var iniFile = new IniFile();
                 if (File.Exists(iniPath))
                 {
@@ -42,15 +42,15 @@ namespace TortaNex
             }
         }
 
-        private static string FindTheIniFile(string tar, string extra)
+        private static string FindTheIniFile(string fileName, string subfolder)
         {
             try
             {
-                // Only this fallback location uses the subfolder passed in as extra; the other
-                // candidates are looked up by bare file name.
-                var localSave = Path.Combine(ProgDataPath, "Sim Settings", extra, tar);
-                var defaults = Path.Combine(Directory.GetCurrentDirectory(), "Defaults", tar);
-                var local = Path.Combine(Directory.GetCurrentDirectory(), tar);
+                // Only this fallback location uses the subfolder; the other candidates are looked
+                // up by bare file name.
+                var localSave = Path.Combine(ProgDataPath, "Sim Settings", subfolder, fileName);
+                var defaults = Path.Combine(Directory.GetCurrentDirectory(), "Defaults", fileName);
+                var local = Path.Combine(Directory.GetCurrentDirectory(), fileName);
                 // Creates the parent folders of every candidate as a side effect of the lookup.
                 Directory.CreateDirectory(Path.GetDirectoryName(localSave));
                 Directory.CreateDirectory(Path.GetDirectoryName(defaults));
@@ -58,9 +58,9 @@ namespace TortaNex
 
                 // Lookup order is: the name relative to the current directory, then the program
                 // folder, then the saved settings folder, then Defaults. The first match wins.
-                if (File.Exists(tar))
+                if (File.Exists(fileName))
                 {
-                    return tar;
+                    return fileName;
                 }
 
                 if (File.Exists(local))
@@ -80,12 +80,12 @@ namespace TortaNex
 
                 // Returns a marker string instead of a path; PullFile then treats it as a missing
                 // file and returns null.
-                return "Missing " + tar;
+                return "Missing " + fileName;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message + Environment.NewLine + e.StackTrace);
-                return "Exception on " + tar;
+                return "Exception on " + fileName;
             }
         }
         private static string FindIon3XmlFile()

@@ -181,23 +181,22 @@ public class FileHelper
 
     public void CopyIon2Files(TrackingConfiguration trackingConfiguration)
     {
-        var defaultFolder = Path.Combine(_curDirectory, "Resources", "Defaults", "torbenia_cam_master.dll");
-        var ion2Folder = Path.Combine(ProgDataPath, "Ion_vDLL");
+        var defaultCamMaster = Path.Combine(_curDirectory, "Resources", "Defaults", "torbenia_cam_master.dll");
+        var localCamMaster = Path.Combine(ProgDataPath, "Ion_vDLL");
         
-        // CamMaster is joined on as a file name, so this entry names a file, not a folder.
-        ion2Folder = Path.Combine(ion2Folder, trackingConfiguration.CamMaster);
+        localCamMaster = Path.Combine(localCamMaster, trackingConfiguration.CamMaster);
 
-        var ion2Files = Path.Combine(ProgDataPath, "Ion");
-        ion2Files = Path.Combine(ion2Files, "torbenia_ion2_");
+        var ion2FilePrefix = Path.Combine(ProgDataPath, "Ion");
+        ion2FilePrefix = Path.Combine(ion2FilePrefix, "torbenia_ion2_");
         var files = new[]
         {
-            defaultFolder,
-            ion2Folder,
-            ion2Files + "cam_parameters.ini",
-            ion2Files + "settings.ini",
-            ion2Files + "template_left.jpg",
-            ion2Files + "template_middle.jpg",
-            ion2Files + "template_right.jpg",
+            defaultCamMaster,
+            localCamMaster,
+            ion2FilePrefix + "cam_parameters.ini",
+            ion2FilePrefix + "settings.ini",
+            ion2FilePrefix + "template_left.jpg",
+            ion2FilePrefix + "template_middle.jpg",
+            ion2FilePrefix + "template_right.jpg",
         };
 
         ImportFiles(files, true);
@@ -207,9 +206,9 @@ public class FileHelper
     {
         // Throws if the Ion2.5 library folder does not exist; only ImportOneFile guards against
         // failures.
-        var soureFiles = Directory.GetFiles(_ion25SourcePath, "*.dll");
+        var sourceFiles = Directory.GetFiles(_ion25SourcePath, "*.dll");
         var log4netFiles = Directory.GetFiles(_ion25SourcePath, "*.log4net");
-        ImportFiles(soureFiles, true);
+        ImportFiles(sourceFiles, true);
         ImportFiles(log4netFiles, true);
     }
 
@@ -217,9 +216,9 @@ public class FileHelper
     {
         // Throws if the Ion3 library folder does not exist; only ImportOneFile guards against
         // failures.
-        var soureFiles = Directory.GetFiles(_ion3SourcePath, "*.dll");
+        var sourceFiles = Directory.GetFiles(_ion3SourcePath, "*.dll");
         var log4netFiles = Directory.GetFiles(_ion3SourcePath, "*.log4net");
-        ImportFiles(soureFiles, true);
+        ImportFiles(sourceFiles, true);
         ImportFiles(log4netFiles, true);
     }
 
@@ -373,9 +372,9 @@ public class FileHelper
         // Throws for files with no version resource, such as ini or jpg files; the caller's catch
         // then logs it and that file is skipped.
         var newDllVersion = new Version(FileVersionInfo.GetVersionInfo(newFilePath).FileVersion);
-        var currentDdlVersion = new Version(FileVersionInfo.GetVersionInfo(currentFilePath).FileVersion);
+        var currentDllVersion = new Version(FileVersionInfo.GetVersionInfo(currentFilePath).FileVersion);
 
-        var newFile = newDllVersion > currentDdlVersion;
+        var newFile = newDllVersion > currentDllVersion;
 
         return newFile;
     }

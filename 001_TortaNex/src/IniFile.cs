@@ -91,8 +91,8 @@ namespace TortaNex
 
                 // Comments are stripped first, so ";" or "#" anywhere in a line cuts it, including
                 // inside values.
-                var lists = lines.Select(RemoveComment);
-                foreach (var line in lists)
+                var uncommentedLines = lines.Select(RemoveComment);
+                foreach (var line in uncommentedLines)
                 {
                     //Check Section
                     if (RegexSection.IsMatch(line))
@@ -139,20 +139,20 @@ namespace TortaNex
 
         private static string RemoveComment(string strInput)
         {
-            var comment1 = strInput.IndexOf(';');
-            var comment2 = strInput.IndexOf('#');
+            var semicolon = strInput.IndexOf(';');
+            var hash = strInput.IndexOf('#');
 
-            if (comment1 == -1 && comment2 == -1)
+            if (semicolon == -1 && hash == -1)
             {
                 return strInput;
             }
 
-            int actUse;
-            if (comment1 == -1) actUse = comment2;
-            else if (comment2 == -1) actUse = comment1;
-            else actUse = comment1 < comment2 ? comment1 : comment2;
+            int commentStart;
+            if (semicolon == -1) commentStart = hash;
+            else if (hash == -1) commentStart = semicolon;
+            else commentStart = semicolon < hash ? semicolon : hash;
 
-            return strInput.Substring(0, actUse);
+            return strInput.Substring(0, commentStart);
         }
     }
 }

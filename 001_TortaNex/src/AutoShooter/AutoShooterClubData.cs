@@ -254,9 +254,9 @@ namespace TortaNex.AutoShooter
             Directory.CreateDirectory(Path.GetDirectoryName(_localJsonClubFilePath));
             // Serializes before deleting the old file, so a serialization error leaves the
             // previous file in place.
-            var intialVals = JsonConvert.SerializeObject(Clubs);
+            var clubsJson = JsonConvert.SerializeObject(Clubs);
             // CompileClubs reloads from this content, so it must hold the clubs just saved.
-            _jsonFileContent = intialVals;
+            _jsonFileContent = clubsJson;
             if (File.Exists(_localJsonClubFilePath))
             {
                 File.Delete(_localJsonClubFilePath);
@@ -264,7 +264,7 @@ namespace TortaNex.AutoShooter
 
             using (var file = new StreamWriter(_localJsonClubFilePath))
             {
-                file.Write(intialVals);
+                file.Write(clubsJson);
             }
         }
 
@@ -274,7 +274,7 @@ namespace TortaNex.AutoShooter
         /// </summary>
         public void SaveJsonFileToDir(string filePath)
         {
-            var intialVals = JsonConvert.SerializeObject(Clubs);
+            var clubsJson = JsonConvert.SerializeObject(Clubs);
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             if (File.Exists(filePath))
             {
@@ -283,7 +283,7 @@ namespace TortaNex.AutoShooter
 
             using (var file = new StreamWriter(filePath))
             {
-                file.Write(intialVals);
+                file.Write(clubsJson);
             }
         }
 

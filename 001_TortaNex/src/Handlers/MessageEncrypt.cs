@@ -12,9 +12,9 @@ namespace TortaNex.Handlers
         private readonly Rfc2898DeriveBytes _keyGenerator;
         public MessageEncrypt(string encryptionKey)
         {
-            var intSalt = Encoding.UTF8.GetBytes(encryptionKey);
+            var salt = Encoding.UTF8.GetBytes(encryptionKey);
 
-            _keyGenerator = new Rfc2898DeriveBytes(encryptionKey, intSalt);
+            _keyGenerator = new Rfc2898DeriveBytes(encryptionKey, salt);
             _key = _keyGenerator.GetBytes(32);
             _iv = _keyGenerator.GetBytes(16);
         }
@@ -43,7 +43,7 @@ namespace TortaNex.Handlers
             {
                 using (var msEncrypt = new MemoryStream())
                 {
-                    using (var csEncrypt = new CryptoStream((Stream)msEncrypt, encryptor, CryptoStreamMode.Write))
+                    using (var csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     {
                         csEncrypt.Write(plainText, 0, plainText.Length);
                         csEncrypt.FlushFinalBlock();
@@ -64,7 +64,7 @@ namespace TortaNex.Handlers
             {
                 using (var msDecrypt = new MemoryStream(encryptedData))
                 {
-                    using (var csDecrypt = new CryptoStream((Stream)msDecrypt, decryptor, CryptoStreamMode.Read))
+                    using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                     {
                         var fromEncrypt = new byte[encryptedData.Length];
 
