@@ -27,7 +27,7 @@ namespace TortaNex
 
         TortaNexSettings TortaNexSettings { get; set; }
 
-        TortaNex.Config.TrackingConfiguration TrackingConfiguration { get; }
+        TrackingConfiguration TrackingConfiguration { get; }
 
         double CurrentCamLineOffset { get; }
 

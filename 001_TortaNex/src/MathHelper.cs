@@ -17,7 +17,7 @@ namespace TortaNex
             /// Speed is in inches per second; the factor is 3600 / 63360. For example, 1760 in/s
             /// becomes about 100 mph.
             /// </summary>
-            public double SpeedMPH => Speed * 0.0568182f;
+            public double SpeedMPH => Speed * InchesPerSecondToMilesPerHour;
         }
 
         private const float FloorY = 0.8399F; // Y position on the spinfloor where the ball center is
@@ -37,7 +37,7 @@ namespace TortaNex
         public const float SCREENFRAME_TO_SCREEN_IN_INCHES_TO_HELP_DAN = 13.5f; // Distance from the "virtual put" location to the real screen, it's a constant
 
         private const float RadiansToDegrees = 57.2958f;
-        private const double DegreesToRadians = 0.017453299835324287;
+        public const double DegreesToRadians = 0.017453299835324287;
 
         private static float s_fudgeOffset;
 
@@ -303,7 +303,7 @@ namespace TortaNex
             var time1 = teeToScreenDistanceInches / vz;
 
             //Calculate shot vaues about 1/2 foot down range
-            var vy1 = vy + time1 * MathHelper.GravityInInchesPerSecond;
+            var vy1 = vy + time1 * GravityInInchesPerSecond;
 
             //Calculate ball position at the frame.
             screenCollisionX = simWidthInches * 0.5 + vx * time1;

@@ -127,23 +127,22 @@ namespace TortaNex.AutoShooter
         public static void CalculateScreenPositionAndVelocityForShot(double ballSpeedMPH, double ballDirectionDegrees, double launchAngleDegrees, double teeToScreenDistanceInches, double simWidthInches, out double screenCollisionX, out double screenCollisionY, out double velX, out double velY, out double velZ)
         {
             // Ball speed for cos calculations
-            double velocityInInchesPerSecond = ballSpeedMPH * 17.6f;
-            double magForCosCalcs = (velocityInInchesPerSecond * Math.Cos(launchAngleDegrees * 0.0174533f));
+            double velocityInInchesPerSecond = ballSpeedMPH * MathHelper.MilesPerHourToInchesPerSecond;
+            double magForCosCalcs = (velocityInInchesPerSecond * Math.Cos(launchAngleDegrees * MathHelper.DegreesToRadians));
 
             // Velocity Calculations
-            double velocityZ = (magForCosCalcs * Math.Cos(ballDirectionDegrees * 0.0174533f));
-            double velocityX = (magForCosCalcs * Math.Sin(ballDirectionDegrees * 0.0174533f));
-            double velocityY = (velocityInInchesPerSecond * Math.Sin(launchAngleDegrees * 0.0174533f));
+            double velocityZ = (magForCosCalcs * Math.Cos(ballDirectionDegrees * MathHelper.DegreesToRadians));
+            double velocityX = (magForCosCalcs * Math.Sin(ballDirectionDegrees * MathHelper.DegreesToRadians));
+            double velocityY = (velocityInInchesPerSecond * Math.Sin(launchAngleDegrees * MathHelper.DegreesToRadians));
 
             // Time of collision
             double gravity = -386.09f;
             // A zero or negative forward velocity, such as a direction of 90 degrees, gives an
             // infinite or negative collision time.
-            var temp = teeToScreenDistanceInches / velocityZ;
-            double collisionTime = temp;
+            double collisionTime = teeToScreenDistanceInches / velocityZ;
 
             // Y value at the point in Time of Screen Collision
-            double yAtCollisionTime = velocityY + (temp * gravity);
+            double yAtCollisionTime = velocityY + (collisionTime * gravity);
 
             // Collision point X, Y on screen
             screenCollisionX = simWidthInches * 0.5 + velocityX * collisionTime;

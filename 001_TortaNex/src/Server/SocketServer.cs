@@ -571,9 +571,7 @@ namespace TortaNex.Server
                 // Continuously read data until we've read all available data
                 do
                 {
-                  var readTask = stream.ReadAsync(receiveBuffer, 0, receiveBuffer.Length, cancellationToken);
-
-                  bytesRead = await readTask;
+                  bytesRead = await stream.ReadAsync(receiveBuffer, 0, receiveBuffer.Length, cancellationToken);
 
                   // Convert and append the read data
                   receivedMessage.Append(Encoding.UTF8.GetString(receiveBuffer, 0, bytesRead));
@@ -1399,8 +1397,7 @@ namespace TortaNex.Server
             {
               // Loop processing each message that is enqueued to be sent out
               var key = keys.ElementAt(i);
-              var qm = new QueueMessage();
-              _messageQueue.TryGetValue(key, out qm);
+              _messageQueue.TryGetValue(key, out var qm);
 
               if (qm.ClientId != 0)
               {
@@ -1436,8 +1433,7 @@ namespace TortaNex.Server
     {
       if (_externalClients.ContainsKey(qm.ClientId))
       {
-        var actualMessage = qm.Message;
-        var byteMessage = Encoding.UTF8.GetBytes(actualMessage);
+        var byteMessage = Encoding.UTF8.GetBytes(qm.Message);
 
         await _externalClients[qm.ClientId].Stream.WriteAsync(byteMessage, 0, byteMessage.Length);
         await _externalClients[qm.ClientId].Stream.FlushAsync();
