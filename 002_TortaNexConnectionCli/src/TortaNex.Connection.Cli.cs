@@ -46,7 +46,7 @@ namespace TortaNex.Connection.Cli
         /// returns true only on timeout. A Complete() that arrived before this call ends the wait
         /// at once.
         /// </summary>
-        public bool WaitForSignalOrTimeout(string mess)
+        public bool WaitForSignalOrTimeout(string message)
         {
             bool ret = false;
             int count = 0;
@@ -56,7 +56,7 @@ namespace TortaNex.Connection.Cli
                 // pass and then every 5 seconds.
                 if (count % Print_period == 0)
                 {
-                    Console.WriteLine(mess);
+                    Console.WriteLine(message);
                 }
                 Thread.Sleep(Period_ms);
                 count++;
@@ -302,11 +302,9 @@ namespace TortaNex.Connection.Cli
         private static void LogString(string s)
         {
             // The timestamp uses local time.
-            var t = new { Time = DateTime.Now.ToString("yyyy-MM-dd_HH:mm:ss"), S = s };
+            string line = $"{DateTime.Now.ToString("yyyy-MM-dd_HH:mm:ss")} - {s}";
 
-            string ar = $"{t.Time} - {t.S}";
-
-            Console.WriteLine(ar);
+            Console.WriteLine(line);
 
             // Handlers and the main thread can all log at once. The writer lock with an
             // int.MaxValue timeout makes appends to the shared file run one at a time; it is
@@ -316,7 +314,7 @@ namespace TortaNex.Connection.Cli
             {
                 using StreamWriter outputFile = File.AppendText("ClientCliLog.txt");
 
-                outputFile.WriteLine(ar);
+                outputFile.WriteLine(line);
             }
             finally
             {
@@ -492,31 +490,31 @@ namespace TortaNex.Connection.Cli
             if (args.Length > 0 && args[0].Equals("-auto"))
             {
                 LogString("Automatic Mode Begin");
-                string[] newAr = args.Skip(1).ToArray();
+                string[] commands = args.Skip(1).ToArray();
                 // "-auto" with no commands after it exits with 0, the same code as a run that
                 // succeeded.
-                if (newAr.Length == 0)
+                if (commands.Length == 0)
                 {
                     LogString("Error: No Arguments present for automatic mode");
                     LogString("Exiting...");
                     return 0;
                 }
-                bool valid = true; string temp = "";
+                bool valid = true; string argument = "";
                 // Every argument is checked before any command runs. The first argument that is
                 // not in _options stops the whole run with exit code 0, and nothing is sent.
-                foreach(string x in newAr )
+                foreach(string command in commands )
                 {
-                    valid = _options.Contains(x);
-                    temp = x;
+                    valid = _options.Contains(command);
+                    argument = command;
                     if(!valid) { break; }
                 }
                 if (!valid)
                 {
-                    LogString($"Error: Invalid argument found \"{temp}\"");
+                    LogString($"Error: Invalid argument found \"{argument}\"");
                     LogString("Exiting...");
                     return 0;
                 }
-                foreach (string input in newAr)
+                foreach (string input in commands)
                 {
                     // The command raises its signal and is sent; then the wait for its reply starts.
                     p.InputSwitch(input);
